@@ -1,0 +1,8 @@
+using MonoDevelop.Pss.Devices;
+
+internal interface IDeviceProvider
+{
+	string GetProviderName ();
+
+	CommandResult GetDeviceInfo (PssDevice device, string[] args);
+}

@@ -1,0 +1,230 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+
+using MonoDevelop.Ide;
+using MonoDevelop.Pss.Android;
+using MonoDevelop.Pss.Vita;
+using MonoDevelop.Pss.Windows;
+
+using Mono.AndroidTools;
+
+namespace MonoDevelop.Pss.Devices
+{
+	public class PssDeviceManager : IDisposable
+	{
+		private enum DeviceRefreshOperation
+		{
+			Add = 0,
+			Remove = 1,
+			Update = 2
+		}
+
+		private PssDevice windowsDummyDevice;
+		private AndroidDeviceManager adm;
+		private PssDevice[] availableDevices;
+		private PssDevice defaultDevice;
+
+		private Belravel.Pss.PssDevice[] vitaDevices = new Belravel.Pss.PssDevice[0];
+
+		private DeviceNotificationWindow vitaDevicesWatcher;
+
+		private EventHandler<DefaultDeviceChangedEventArgs> defaultDeviceChanged;
+		private EventHandler<DeviceListChangedEventArgs> listChanged;
+
+		public PssDeviceManager ()
+		{
+			windowsDummyDevice = new PssWindowsDevice ();
+			defaultDevice = windowsDummyDevice;
+			availableDevices = new[] { windowsDummyDevice };
+
+			adm = new AndroidDeviceManager (PssSdk.AdbExe);
+			adm.StartTracker ();
+			adm.DevicesUpdated += (sender, e) => RefreshDevices (DeviceRefreshOperation.Update, false);
+
+			IdeApp.Exited += (sender, e) => adm.Dispose ();
+
+			vitaDevicesWatcher = new DeviceNotificationWindow (new Guid[0]);
+			vitaDevicesWatcher.DevicesChanged += (sender, e) => {
+				if (e.Path.IndexOf("piUsbCtrl", StringComparison.OrdinalIgnoreCase) > 0 && e.Path.IndexOf("$dev", StringComparison.OrdinalIgnoreCase) > 0) {
+					RefreshVitaDevices (e.Creation ? DeviceRefreshOperation.Add : DeviceRefreshOperation.Remove, true);
+				} else if (e.Path.IndexOf("4fdd76fd", StringComparison.OrdinalIgnoreCase) > 0 && e.Path.IndexOf("$dev", StringComparison.OrdinalIgnoreCase) > 0) {
+					RefreshVitaDevices (e.Creation ? DeviceRefreshOperation.Add : DeviceRefreshOperation.Remove, false);
+				}
+			};
+
+			RefreshVitaDevices (DeviceRefreshOperation.Update, true);
+		}
+
+		private void RefreshVitaDevices (DeviceRefreshOperation op, bool isVitaTry) {
+			vitaDevices = Belravel.Pss.PssDevice.ListDevices ();
+
+			RefreshDevices (op, isVitaTry);
+		}
+
+		public PssDevice DefaultDevice {
+			get { return defaultDevice; }
+		}
+
+		internal void SetDefaultDevice (PssDevice value) {
+			PssDevice newDefaultDevice = value ?? windowsDummyDevice;
+			defaultDevice = newDefaultDevice;
+
+			SetDefaultDeviceInternal (newDefaultDevice);
+		}
+
+		private void RefreshDevices (DeviceRefreshOperation op, bool isVitaTry) {
+			lock (this) {
+				InternalRefreshDevices (op, isVitaTry);
+			}
+		}
+
+		private void InternalRefreshDevices (DeviceRefreshOperation op, bool isVitaTry) {
+			IList<AndroidDevice> tdevs = adm.Devices;
+			Belravel.Pss.PssDevice[] vdevs = vitaDevices;
+
+			int l = 0;
+			foreach (var dev in tdevs) {
+				if (dev.IsOnline) {
+					l++;
+				}
+			}
+
+			var allDevices = new PssDevice[l + vdevs.Length + 1];
+			int p = 0;
+
+			allDevices [p++] = windowsDummyDevice;
+
+			for (int i = 0; i < tdevs.Count; i++) {
+				if (tdevs [i].IsOnline) {
+					allDevices [p++] = new PssAndroidDevice (tdevs [i]);
+				}
+			}
+
+			for (int i = 0; i < vdevs.Length; i++) {
+				allDevices [p++] = new PssVitaDevice (vdevs [i]);
+			}
+
+			var removalCandidates = new Dictionary<string, PssDevice> ();
+
+			for (int i = 1; i < availableDevices.Length; i++) {
+				PssDevice dev = availableDevices [i];
+
+				removalCandidates [dev.Id] = dev;
+			}
+
+			for (int i = 1; i < allDevices.Length; i++) {
+				string ptForwardedDevice = allDevices[i].Id;
+				PssDevice rcForwardedDevice;
+				if (removalCandidates.TryGetValue (ptForwardedDevice, out rcForwardedDevice)) {
+					if (!rcForwardedDevice.IsOnline || allDevices[i].IsOnline) {
+						removalCandidates.Remove (ptForwardedDevice);
+					}
+					allDevices [i] = rcForwardedDevice;
+					var vitaDevice = allDevices [i] as PssVitaDevice;
+					if (vitaDevice != null) {
+						vitaDevice.ResetRemoved ();
+					}
+				}
+			}
+
+			availableDevices = allDevices;
+
+			foreach (var removalDevice in removalCandidates.Values) {
+				removalDevice.OnRemoved ();
+			}
+
+			if (op == DeviceRefreshOperation.Remove && vdevs.Length == 0) {
+				lastVitaRemovedDevice = defaultDevice as PssVitaDevice;
+			} else if (op == DeviceRefreshOperation.Add && vdevs.Length > 0 && lastVitaRemovedDevice != null) {
+				defaultDevice = lastVitaRemovedDevice;
+			} else {
+				lastVitaRemovedDevice = null;
+			}
+
+			SetAvailableDevices (allDevices);
+		}
+
+		public IList<PssDevice> AvailableDevices {
+			get { return availableDevices; }
+		}
+
+		public void Refresh () {
+			adm.RestartAdbServer (null);
+		}
+
+		private void SetDefaultDeviceInternal(PssDevice defaultDevice) {
+			var handler = defaultDeviceChanged;
+			if (handler == null) return;
+
+			DispatchService.GuiDispatch (delegate {
+				handler (this, new DefaultDeviceChangedEventArgs (defaultDevice));
+			});
+		}
+
+		public event EventHandler<DefaultDeviceChangedEventArgs> DefaultDeviceChanged {
+			add { defaultDeviceChanged += value; }
+			remove { defaultDeviceChanged -= value; }
+		}
+
+		private void SetAvailableDevices (IList<PssDevice> value) {
+			if (defaultDevice != null && !value.Contains (defaultDevice)) {
+				defaultDevice = value.FirstOrDefault (dev => dev.Id == defaultDevice.Id) ?? value [0];
+			}
+
+			SetDefaultDevice (value);
+
+			var handler = listChanged;
+			if (handler == null) return;
+
+			DispatchService.GuiDispatch (delegate {
+				handler (this, new DeviceListChangedEventArgs (value));
+			});
+		}
+
+		public event EventHandler<DeviceListChangedEventArgs> DeviceListChanged {
+			add { listChanged += value; }
+			remove { listChanged -= value; }
+		}
+
+		public void Dispose () {
+			if (vitaDevicesWatcher != null) {
+				vitaDevicesWatcher.Dispose ();
+				vitaDevicesWatcher = null;
+			}
+		}
+
+		private void SetDefaultDevice (IList<PssDevice> availableDevices) {
+			lock (readyForwardLock) {
+				foreach (PssDevice dev in availableDevices) {
+					if (dev.Id == readyForwardId) {
+						// Setting the available devices at a bad time may reset the ready forward
+						// This seems to happen on Windows mostly (when first listing the devices)
+						// So skip resetting whenever an android device is set as available
+						return;
+					}
+				}
+				readyForwardId = null;
+			}
+		}
+
+		public bool AndroidDeviceIsLastForwarded (MonoDevelop.Pss.Android.PssAndroidDevice device) {
+			return readyForwardId == device.Id;
+		}
+
+		public void SetLastForwardedAndroidDevice(MonoDevelop.Pss.Android.PssAndroidDevice device) {
+			lock (readyForwardLock) {
+				if (adm.IsTracking) {
+					// It makes sense to reset only if we track, otherwise it will always get overwritten
+					readyForwardId = device == null ? null : device.Id;
+				}
+			}
+		}
+
+		private object readyForwardLock = new object();
+		private string readyForwardId = null;
+
+		private MonoDevelop.Pss.Vita.PssVitaDevice lastVitaRemovedDevice = null;
+	}
+}

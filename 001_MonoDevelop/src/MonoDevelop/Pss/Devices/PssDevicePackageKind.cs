@@ -1,0 +1,9 @@
+namespace MonoDevelop.Pss.Devices
+{
+	public enum PssDevicePackageKind
+	{		
+		UnsignedFiles,
+		SignedFiles,
+		Psspac,
+	}
+}

@@ -1,0 +1,8 @@
+namespace MonoDevelop.Pss
+{
+	public enum PssCommands
+	{
+		SelectDeviceTarget,
+		RefreshDeviceList,
+	}
+}

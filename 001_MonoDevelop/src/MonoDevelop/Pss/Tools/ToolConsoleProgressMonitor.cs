@@ -1,0 +1,39 @@
+/*
+ * Console progress monitor for command-line tools. It hides log messages unless verbose and prints
+ * full exception text on errors. The first Ctrl+C turns into a cancellation.
+ */
+namespace MonoDevelop.Pss.Tools {
+	using System;
+	using System.Runtime.CompilerServices;
+	using MonoDevelop.Core.ProgressMonitoring;
+
+	public class ToolConsoleProgressMonitor : ConsoleProgressMonitor
+	{
+		public ToolConsoleProgressMonitor(bool verbose)
+		{
+			this.WrapText = false;
+			this.IgnoreLogMessages = !verbose;
+			bool aborting = false;
+			Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs e)  {
+				if(!aborting)
+				{
+					aborting = true;
+					Console.Error.WriteLine("^C");
+					Cancel();
+					// Leaving e.Cancel false lets the process end after Cancel() runs; the
+					// aborting flag stops repeat prints and cancels.
+					e.Cancel = false;
+				}
+			};
+		}
+
+		public override void ReportError(string message, Exception ex)
+		{
+			base.ReportError(message, ex);
+			if(ex != null)
+			{
+				Console.Error.WriteLine(ex.ToString());
+			}
+		}
+	}
+}

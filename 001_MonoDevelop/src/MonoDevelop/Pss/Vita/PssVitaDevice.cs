@@ -1,0 +1,193 @@
+/*
+ * Wraps a native device as an IDE device that needs a Psspac package uploaded. All instances share
+ * one static connection. GetConnection reuses it while it is valid and belongs to this device;
+ * otherwise it disposes it and connects again. Callers hold the shared lock around GetConnection.
+ * Removal disposes the connection if it belongs to this device and marks the device removed, which
+ * stops app kills until ResetRemoved.
+ */
+namespace MonoDevelop.Pss.Vita {
+	using Mono.Addins;
+	using MonoDevelop.Core;
+	using MonoDevelop.Core.Execution;
+	using PssDevice = Belravel.Pss.PssDevice;
+	using PssDeviceConnection = Belravel.Pss.PssDeviceConnection;
+
+	public class PssVitaDevice : Devices.PssDevice
+	{
+		private PssDevice device;
+		private bool IsRemoved = false;
+		/// <summary>
+		/// Static, so at most one device keeps a connection at a time; guarded by locker.
+		/// </summary>
+		private static PssDeviceConnection connection;
+		private static object locker = new object();
+
+		internal PssVitaDevice(PssDevice device)
+		{
+			this.device = device;
+		}
+
+		internal PssDevice GetNativeDevice()
+		{
+			return device;
+		}
+
+		public override string Id
+		{
+			get { return device.Guid.ToString(); }
+		}
+
+		public override string Name
+		{
+			get
+			{
+				return AddinManager.CurrentLocalizer.GetString("{0} (download mode)", device.Name);
+			}
+		}
+
+		public override bool IsOnline
+		{
+			get
+			{
+				return device.Online;
+			}
+		}
+
+		public override bool CanRemoveNamedApp
+		{
+			get
+			{
+				return true;
+			}
+		}
+
+		public override bool CanKillAllPssApps
+		{
+			get
+			{
+				return true;
+			}
+		}
+
+		public override bool RequiresUpload
+		{
+			get
+			{
+				return true;
+			}
+		}
+
+		public override Devices.PssDevicePackageKind RequiredPackageKind
+		{
+			get { return Devices.PssDevicePackageKind.Psspac; }
+		}
+
+		public void ResetRemoved()
+		{
+			this.IsRemoved = false;
+		}
+
+		/// <summary>
+		/// Takes no lock itself; both callers hold locker.
+		/// </summary>
+		private PssDeviceConnection GetConnection()
+		{
+			if(connection != null && connection.IsValid)
+			{
+				if(device.Guid == connection.Device.Guid)
+				{
+					return connection;
+				}
+				connection.Dispose();
+			}
+			connection = device.Connect();
+			return connection;
+		}
+
+		protected internal override void OnRemoved()
+		{
+			this.IsRemoved = true;
+			lock(locker)
+			{
+				// Compares device IDs so removing one device leaves another device's live
+				// connection alone.
+				if(connection != null && this.device.Guid == connection.Device.Guid)
+				{
+					connection.Dispose ();
+					connection = null;
+				}
+			}
+			base.OnRemoved();
+		}
+
+		public override IAsyncOperation RunApp(string appName, string package, bool track, IConsole console)
+		{
+			ThreadAsyncOperation blockOperation =
+				new ThreadAsyncOperation("PSS: Launching the app from download mode", true,
+												() => {
+				return true;
+			});
+
+			if(!track)
+			{
+				return blockOperation;
+			}
+			else
+			{
+				return new VitaProcessOperation(this, console);
+			}
+		}
+
+		public override IAsyncOperation RemoveNamedApp(string appName)
+		{
+			ThreadAsyncOperation rootAppOperation =
+				new ThreadAsyncOperation("PSS: Removing the root app", true, () => {
+				return true;
+			});
+			return rootAppOperation;
+		}
+
+		public override IAsyncOperation KillAllPssApps()
+		{
+			ThreadAsyncOperation killAllPssAppOperation =
+				new ThreadAsyncOperation("PSS: Killing all apps", true, () => {
+				return KillApps();
+			});
+			return killAllPssAppOperation;
+		}
+
+		public override IAsyncOperation Upload(IProgressMonitor monitor, string appName, string package)
+		{
+			var operation = new ThreadAsyncOperation("PSS: Uploading the app", true, () => {
+				return true;
+			});
+			operation.Completed += delegate(IAsyncOperation op) {
+			
+			};
+			return operation;
+		}
+
+		public void StartDebugger(string appName)
+		{
+			lock(locker)
+			{
+				GetConnection().LaunchApp(appName, true, false, false, null);
+				// Dropping the shared reference makes the next GetConnection open a fresh
+				// connection.
+				connection = null;
+			}
+		}
+
+		private bool KillApps()
+		{
+			// A removed device reports failure without opening a connection.
+			if(IsRemoved)
+				return false;
+			lock(locker)
+			{
+				GetConnection().KillRunningApps();
+			}
+			return true;
+		}
+	}
+}

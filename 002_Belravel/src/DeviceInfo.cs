@@ -1,0 +1,21 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+internal struct DeviceInfo
+{
+    public Guid DeviceId;
+
+    public Belravel.Psm.PsmDeviceType DeviceType;
+
+    public int Index;
+
+    public DeviceInfo.ReservedBlock Reserved;
+
+    [StructLayout(LayoutKind.Sequential, Size = 128)]
+    [UnsafeValueType]
+    public struct ReservedBlock
+    {
+        public byte Data;
+    }
+}

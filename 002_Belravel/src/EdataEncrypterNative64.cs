@@ -1,0 +1,8 @@
+using System.Runtime.InteropServices;
+using Belravel.PsmT;
+
+internal static class EdataEncrypterNative64
+{
+    [DllImport("psm_encrypter64.dll", CharSet = CharSet.Ansi, EntryPoint = "belravelPsmEdataEncrypt")]
+    public static extern EdataStatus Encrypt(string first, string second, string third, BelravelPsmEdataType edataType, string fourth, int firstValue, string fifth, int secondValue);
+}
