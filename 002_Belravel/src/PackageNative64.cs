@@ -3,5 +3,5 @@ using System.Runtime.InteropServices;
 internal static class PackageNative64
 {
     [DllImport("psm_device64.dll", CharSet = CharSet.Ansi, EntryPoint = "belravelPsmDevCreatePackage")]
-    public static extern EdataResult CreatePackage(string packagePath, string directoryPath);
+    public static extern PsmResult CreatePackage(string packagePath, string directoryPath);
 }

@@ -52,7 +52,7 @@ namespace Belravel.Psm
                 String str;
                 unsafe
                 {
-                    str = System.Runtime.InteropServices.Marshal.PtrToStringAnsi((IntPtr)item.Reserved);
+                    str = System.Runtime.InteropServices.Marshal.PtrToStringAnsi((IntPtr)(&item.Reserved.Data));
                 }
 
                 dev[i] = new PsmDevice(item.DeviceId, item.DeviceType, str, (item.Index != 0));

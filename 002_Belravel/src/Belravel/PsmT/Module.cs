@@ -11,11 +11,11 @@ namespace Belravel.PsmT
 
         public static void CreatePackage(string packageFile, string directoryToPackage)
         {
-            EdataResult retVal = (IntPtr.Size == 8)
+            PsmResult retVal = (IntPtr.Size == 8)
                 ? PackageNative64.CreatePackage(packageFile, directoryToPackage)
                 : PackageNative32.CreatePackage(packageFile, directoryToPackage);
 
-            if (retVal != EdataResult.Ok)
+            if (retVal != PsmResult.Ok)
             {
                 throw new PsmDeviceException(string.Format("BelravelPsm CreatePackage call failed, error code {0}", retVal));
             }
