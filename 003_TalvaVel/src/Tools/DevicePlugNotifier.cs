@@ -18,6 +18,9 @@ namespace TalvaVel.Tools
     {
         private const Int32 DBT_DEVTYP_DEVICEINTERFACE = 5;
         private const UInt32 DEVICE_NOTIFY_ALL_INTERFACE_CLASSES = 4;
+        private const Int32 WM_DEVICECHANGE = 0x0219;
+        private const Int32 DBT_DEVICEARRIVAL = 0x8000;
+        private const Int32 DBT_DEVICEREMOVECOMPLETE = 0x8004;
 
         private Form form;
 
@@ -65,5 +68,27 @@ namespace TalvaVel.Tools
 
         public event EventHandler<DevicePlugEventArgs> DeviceChanged;
         public event EventHandler NoDataDeviceChanged;
+
+        /// <summary>
+        /// Raises the events from a WM_DEVICECHANGE message that the form received
+        /// </summary>
+        public void ProcessMessage(ref Message m)
+        {
+            if (m.Msg != WM_DEVICECHANGE)
+                return;
+
+            if (m.LParam == IntPtr.Zero) // e.g. DBT_DEVNODES_CHANGED: no broadcast header
+            {
+                if (NoDataDeviceChanged != null)
+                    NoDataDeviceChanged(this, EventArgs.Empty);
+                return;
+            }
+
+            DEV_BROADCAST_HEADER header = (DEV_BROADCAST_HEADER)Marshal.PtrToStructure(m.LParam, typeof(DEV_BROADCAST_HEADER));
+            int evt = m.WParam.ToInt32();
+            if (header.dbch_size >= Marshal.SizeOf(typeof(DEV_BROADCAST_HEADER))
+                && (evt == DBT_DEVICEARRIVAL || evt == DBT_DEVICEREMOVECOMPLETE) && DeviceChanged != null)
+                DeviceChanged(this, new DevicePlugEventArgs(evt == DBT_DEVICEARRIVAL));
+        }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Windows.Forms;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Diagnostics;
 using System.Windows;
 using System.Security;
@@ -15,7 +16,7 @@ namespace TalvaVel.Vita
 	static class VitaCOMgui
 	{
 		static readonly Version APP_VERSION = Assembly.GetExecutingAssembly().GetName().Version;
-		static readonly string PSM_PATH = Path.Combine(Environment.GetEnvironmentVariable("BELRAVEL_PSM_SDK"), @"tools\PsmStudio\");
+		static readonly string PSM_PATH = Path.Combine(Environment.GetEnvironmentVariable("BELRAVEL_PSM_SDK") ?? "", @"tools\PsmStudio\");
 
 		static void CheckForUpdates()
 		{
@@ -74,7 +75,8 @@ namespace TalvaVel.Vita
 
 				// App exists?
 
-				string appfile = Path.Combine(Environment.GetEnvironmentVariable("BELRAVEL_PSM_SDK"), @"tools\PsmStudio\AddIns\MonoDevelop.Psm\VitaCOMgui.exe");
+				// (its separators made this system's, so that the copy in place finds itself on Mono too)
+				string appfile = Path.Combine(Environment.GetEnvironmentVariable("BELRAVEL_PSM_SDK"), @"tools\PsmStudio\AddIns\MonoDevelop.Psm\VitaCOMgui.exe").Replace('\\', Path.DirectorySeparatorChar);
 				string thisapp = new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath;
 
 				if (appfile.ToLower() == thisapp.ToLower())
@@ -153,6 +155,10 @@ namespace TalvaVel.Vita
 		[STAThread]
 		static void Main()
 		{
+			AppDomain.CurrentDomain.AssemblyResolve += LoadDLL;
+			if (CopyApp())
+				return;
+
 			new Task(() =>
 			{
 				CheckForUpdates();
@@ -160,6 +166,13 @@ namespace TalvaVel.Vita
 
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
+			RunMainForm();
+		}
+
+		// a method of its own: under Mono, compiling it loads the window's assemblies, which LoadDLL may have to find
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		static void RunMainForm()
+		{
 			Application.Run(new VCg_MainForm());
 		}
 	}

@@ -1,0 +1,330 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace TalvaVel.Vita
+{
+    partial class VCg_MainForm
+    {
+        private System.ComponentModel.IContainer components = null;
+
+        /// <summary>
+        /// Clean up any resources being used.
+        /// </summary>
+        /// <param name="disposing">true if managed resources should be disposed; otherwise, false.</param>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.devicesGroup = new GroupBox();
+            this.deviceList = new ListBox();
+            this.refreshButton = new Button();
+            this.connectButton = new Button();
+            this.disconnectButton = new Button();
+            this.installGroup = new GroupBox();
+            this.packageButton = new Button();
+            this.packageBox = new TextBox();
+            this.installNameLabel = new Label();
+            this.installNameBox = new TextBox();
+            this.installButton = new Button();
+            this.uninstallGroup = new GroupBox();
+            this.uninstallNameLabel = new Label();
+            this.uninstallNameBox = new TextBox();
+            this.uninstallButton = new Button();
+            this.packGroup = new GroupBox();
+            this.inputButton = new Button();
+            this.inputBox = new TextBox();
+            this.outputFileButton = new Button();
+            this.outputFileBox = new TextBox();
+            this.packButton = new Button();
+            this.launchGroup = new GroupBox();
+            this.launchNameLabel = new Label();
+            this.launchNameBox = new TextBox();
+            this.launchButton = new Button();
+            this.debugCheck = new CheckBox();
+            this.profileCheck = new CheckBox();
+            this.keepCheck = new CheckBox();
+            this.argumentsLabel = new Label();
+            this.argumentsBox = new TextBox();
+            this.killButton = new Button();
+            this.outputGroup = new GroupBox();
+            this.displayCheck = new CheckBox();
+            this.outputBox = new TextBox();
+            this.languageButton = new Button();
+            this.statusLabel = new Label();
+            this.devicesGroup.SuspendLayout();
+            this.installGroup.SuspendLayout();
+            this.uninstallGroup.SuspendLayout();
+            this.packGroup.SuspendLayout();
+            this.launchGroup.SuspendLayout();
+            this.outputGroup.SuspendLayout();
+            this.SuspendLayout();
+            // devicesGroup
+            this.devicesGroup.Controls.Add(this.deviceList);
+            this.devicesGroup.Controls.Add(this.refreshButton);
+            this.devicesGroup.Controls.Add(this.connectButton);
+            this.devicesGroup.Controls.Add(this.disconnectButton);
+            this.devicesGroup.Location = new Point(12, 12);
+            this.devicesGroup.Name = "devicesGroup";
+            this.devicesGroup.Size = new Size(300, 170);
+            this.devicesGroup.Text = "Devices";
+            this.deviceList.Location = new Point(10, 20);
+            this.deviceList.Name = "deviceList";
+            this.deviceList.Size = new Size(280, 108);
+            this.refreshButton.Location = new Point(10, 134);
+            this.refreshButton.Name = "refreshButton";
+            this.refreshButton.Size = new Size(88, 25);
+            this.refreshButton.Text = "Refresh";
+            this.refreshButton.Click += new EventHandler(this.refreshButton_Click);
+            this.connectButton.Location = new Point(104, 134);
+            this.connectButton.Name = "connectButton";
+            this.connectButton.Size = new Size(88, 25);
+            this.connectButton.Text = "Connect";
+            this.connectButton.Click += new EventHandler(this.connectButton_Click);
+            this.disconnectButton.Location = new Point(198, 134);
+            this.disconnectButton.Name = "disconnectButton";
+            this.disconnectButton.Size = new Size(92, 25);
+            this.disconnectButton.Text = "Disconnect";
+            this.disconnectButton.Click += new EventHandler(this.disconnectButton_Click);
+            // installGroup
+            this.installGroup.Controls.Add(this.packageButton);
+            this.installGroup.Controls.Add(this.packageBox);
+            this.installGroup.Controls.Add(this.installNameLabel);
+            this.installGroup.Controls.Add(this.installNameBox);
+            this.installGroup.Controls.Add(this.installButton);
+            this.installGroup.Location = new Point(12, 188);
+            this.installGroup.Name = "installGroup";
+            this.installGroup.Size = new Size(300, 112);
+            this.installGroup.Text = "Install Application";
+            this.packageButton.Location = new Point(10, 20);
+            this.packageButton.Name = "packageButton";
+            this.packageButton.Size = new Size(110, 25);
+            this.packageButton.Text = "Select package";
+            this.packageButton.Click += new EventHandler(this.packageButton_Click);
+            this.packageBox.Location = new Point(126, 22);
+            this.packageBox.Name = "packageBox";
+            this.packageBox.Size = new Size(164, 20);
+            this.installNameLabel.Location = new Point(10, 54);
+            this.installNameLabel.Name = "installNameLabel";
+            this.installNameLabel.Size = new Size(180, 16);
+            this.installNameLabel.Text = "Desired app name";
+            this.installNameBox.Location = new Point(10, 74);
+            this.installNameBox.Name = "installNameBox";
+            this.installNameBox.Size = new Size(180, 20);
+            this.installButton.Location = new Point(200, 72);
+            this.installButton.Name = "installButton";
+            this.installButton.Size = new Size(90, 25);
+            this.installButton.Text = "INSTALL";
+            this.installButton.Click += new EventHandler(this.installButton_Click);
+            // uninstallGroup
+            this.uninstallGroup.Controls.Add(this.uninstallNameLabel);
+            this.uninstallGroup.Controls.Add(this.uninstallNameBox);
+            this.uninstallGroup.Controls.Add(this.uninstallButton);
+            this.uninstallGroup.Location = new Point(12, 306);
+            this.uninstallGroup.Name = "uninstallGroup";
+            this.uninstallGroup.Size = new Size(300, 82);
+            this.uninstallGroup.Text = "Uninstall Application";
+            this.uninstallNameLabel.Location = new Point(10, 22);
+            this.uninstallNameLabel.Name = "uninstallNameLabel";
+            this.uninstallNameLabel.Size = new Size(180, 16);
+            this.uninstallNameLabel.Text = "App name";
+            this.uninstallNameBox.Location = new Point(10, 42);
+            this.uninstallNameBox.Name = "uninstallNameBox";
+            this.uninstallNameBox.Size = new Size(180, 20);
+            this.uninstallButton.Location = new Point(200, 40);
+            this.uninstallButton.Name = "uninstallButton";
+            this.uninstallButton.Size = new Size(90, 25);
+            this.uninstallButton.Text = "UNINSTALL";
+            this.uninstallButton.Click += new EventHandler(this.uninstallButton_Click);
+            // packGroup
+            this.packGroup.Controls.Add(this.inputButton);
+            this.packGroup.Controls.Add(this.inputBox);
+            this.packGroup.Controls.Add(this.outputFileButton);
+            this.packGroup.Controls.Add(this.outputFileBox);
+            this.packGroup.Controls.Add(this.packButton);
+            this.packGroup.Location = new Point(12, 394);
+            this.packGroup.Name = "packGroup";
+            this.packGroup.Size = new Size(300, 116);
+            this.packGroup.Text = "Create Package";
+            this.inputButton.Location = new Point(10, 20);
+            this.inputButton.Name = "inputButton";
+            this.inputButton.Size = new Size(130, 25);
+            this.inputButton.Text = "Select input folder";
+            this.inputButton.Click += new EventHandler(this.inputButton_Click);
+            this.inputBox.Location = new Point(146, 22);
+            this.inputBox.Name = "inputBox";
+            this.inputBox.Size = new Size(144, 20);
+            this.outputFileButton.Location = new Point(10, 52);
+            this.outputFileButton.Name = "outputFileButton";
+            this.outputFileButton.Size = new Size(130, 25);
+            this.outputFileButton.Text = "Select output file";
+            this.outputFileButton.Click += new EventHandler(this.outputFileButton_Click);
+            this.outputFileBox.Location = new Point(146, 54);
+            this.outputFileBox.Name = "outputFileBox";
+            this.outputFileBox.Size = new Size(144, 20);
+            this.packButton.Location = new Point(200, 82);
+            this.packButton.Name = "packButton";
+            this.packButton.Size = new Size(90, 25);
+            this.packButton.Text = "PACK";
+            this.packButton.Click += new EventHandler(this.packButton_Click);
+            // launchGroup
+            this.launchGroup.Controls.Add(this.launchNameLabel);
+            this.launchGroup.Controls.Add(this.launchNameBox);
+            this.launchGroup.Controls.Add(this.launchButton);
+            this.launchGroup.Controls.Add(this.debugCheck);
+            this.launchGroup.Controls.Add(this.profileCheck);
+            this.launchGroup.Controls.Add(this.keepCheck);
+            this.launchGroup.Controls.Add(this.argumentsLabel);
+            this.launchGroup.Controls.Add(this.argumentsBox);
+            this.launchGroup.Controls.Add(this.killButton);
+            this.launchGroup.Location = new Point(324, 12);
+            this.launchGroup.Name = "launchGroup";
+            this.launchGroup.Size = new Size(304, 170);
+            this.launchGroup.Text = "Launch Application";
+            this.launchNameLabel.Location = new Point(10, 20);
+            this.launchNameLabel.Name = "launchNameLabel";
+            this.launchNameLabel.Size = new Size(180, 16);
+            this.launchNameLabel.Text = "App name";
+            this.launchNameBox.Location = new Point(10, 38);
+            this.launchNameBox.Name = "launchNameBox";
+            this.launchNameBox.Size = new Size(180, 20);
+            this.launchButton.Location = new Point(204, 36);
+            this.launchButton.Name = "launchButton";
+            this.launchButton.Size = new Size(90, 25);
+            this.launchButton.Text = "LAUNCH";
+            this.launchButton.Click += new EventHandler(this.launchButton_Click);
+            this.debugCheck.Location = new Point(10, 66);
+            this.debugCheck.Name = "debugCheck";
+            this.debugCheck.Size = new Size(90, 20);
+            this.debugCheck.Text = "Debug";
+            this.profileCheck.Location = new Point(104, 66);
+            this.profileCheck.Name = "profileCheck";
+            this.profileCheck.Size = new Size(90, 20);
+            this.profileCheck.Text = "Profile";
+            this.keepCheck.Location = new Point(10, 88);
+            this.keepCheck.Name = "keepCheck";
+            this.keepCheck.Size = new Size(200, 20);
+            this.keepCheck.Text = "Keep device connection";
+            this.argumentsLabel.Location = new Point(10, 114);
+            this.argumentsLabel.Name = "argumentsLabel";
+            this.argumentsLabel.Size = new Size(180, 16);
+            this.argumentsLabel.Text = "Arguments";
+            this.argumentsBox.Location = new Point(10, 134);
+            this.argumentsBox.Name = "argumentsBox";
+            this.argumentsBox.Size = new Size(180, 20);
+            this.killButton.Location = new Point(204, 132);
+            this.killButton.Name = "killButton";
+            this.killButton.Size = new Size(90, 25);
+            this.killButton.Text = "Kill PSM";
+            this.killButton.Click += new EventHandler(this.killButton_Click);
+            // outputGroup
+            this.outputGroup.Controls.Add(this.displayCheck);
+            this.outputGroup.Controls.Add(this.outputBox);
+            this.outputGroup.Location = new Point(324, 188);
+            this.outputGroup.Name = "outputGroup";
+            this.outputGroup.Size = new Size(304, 322);
+            this.outputGroup.Text = "PSM Application Output";
+            this.displayCheck.Location = new Point(10, 20);
+            this.displayCheck.Name = "displayCheck";
+            this.displayCheck.Size = new Size(200, 20);
+            this.displayCheck.Text = "Display output";
+            this.displayCheck.Checked = true;
+            this.displayCheck.CheckState = CheckState.Checked;
+            this.displayCheck.CheckedChanged += new EventHandler(this.displayCheck_CheckedChanged);
+            this.outputBox.Location = new Point(10, 44);
+            this.outputBox.Name = "outputBox";
+            this.outputBox.Size = new Size(284, 268);
+            this.outputBox.Multiline = true;
+            this.outputBox.ReadOnly = true;
+            this.outputBox.ScrollBars = ScrollBars.Vertical;
+            // languageButton
+            this.languageButton.Location = new Point(12, 516);
+            this.languageButton.Name = "languageButton";
+            this.languageButton.Size = new Size(110, 25);
+            this.languageButton.Text = "Language";
+            this.languageButton.Click += new EventHandler(this.languageButton_Click);
+            // statusLabel
+            this.statusLabel.Location = new Point(128, 516);
+            this.statusLabel.Name = "statusLabel";
+            this.statusLabel.Size = new Size(500, 25);
+            this.statusLabel.BorderStyle = BorderStyle.Fixed3D;
+            this.statusLabel.TextAlign = ContentAlignment.MiddleLeft;
+            // VCg_MainForm
+            this.AutoScaleDimensions = new SizeF(6F, 13F);
+            this.AutoScaleMode = AutoScaleMode.Font;
+            this.ClientSize = new Size(640, 553);
+            this.Controls.Add(this.devicesGroup);
+            this.Controls.Add(this.installGroup);
+            this.Controls.Add(this.uninstallGroup);
+            this.Controls.Add(this.packGroup);
+            this.Controls.Add(this.launchGroup);
+            this.Controls.Add(this.outputGroup);
+            this.Controls.Add(this.languageButton);
+            this.Controls.Add(this.statusLabel);
+            this.FormBorderStyle = FormBorderStyle.FixedSingle;
+            this.MaximizeBox = false;
+            this.Name = "VCg_MainForm";
+            this.StartPosition = FormStartPosition.CenterScreen;
+            this.Text = "VitaCOMgui";
+            this.FormClosed += new FormClosedEventHandler(this.VCg_MainForm_FormClosed);
+            this.Load += new EventHandler(this.VCg_MainForm_Load);
+            this.devicesGroup.ResumeLayout(false);
+            this.devicesGroup.PerformLayout();
+            this.installGroup.ResumeLayout(false);
+            this.installGroup.PerformLayout();
+            this.uninstallGroup.ResumeLayout(false);
+            this.uninstallGroup.PerformLayout();
+            this.packGroup.ResumeLayout(false);
+            this.packGroup.PerformLayout();
+            this.launchGroup.ResumeLayout(false);
+            this.launchGroup.PerformLayout();
+            this.outputGroup.ResumeLayout(false);
+            this.outputGroup.PerformLayout();
+            this.ResumeLayout(false);
+        }
+
+        private GroupBox devicesGroup;
+        private ListBox deviceList;
+        private Button refreshButton;
+        private Button connectButton;
+        private Button disconnectButton;
+        private GroupBox installGroup;
+        private Button packageButton;
+        private TextBox packageBox;
+        private Label installNameLabel;
+        private TextBox installNameBox;
+        private Button installButton;
+        private GroupBox uninstallGroup;
+        private Label uninstallNameLabel;
+        private TextBox uninstallNameBox;
+        private Button uninstallButton;
+        private GroupBox packGroup;
+        private Button inputButton;
+        private TextBox inputBox;
+        private Button outputFileButton;
+        private TextBox outputFileBox;
+        private Button packButton;
+        private GroupBox launchGroup;
+        private Label launchNameLabel;
+        private TextBox launchNameBox;
+        private Button launchButton;
+        private CheckBox debugCheck;
+        private CheckBox profileCheck;
+        private CheckBox keepCheck;
+        private Label argumentsLabel;
+        private TextBox argumentsBox;
+        private Button killButton;
+        private GroupBox outputGroup;
+        private CheckBox displayCheck;
+        private TextBox outputBox;
+        private Button languageButton;
+        private Label statusLabel;
+    }
+}
