@@ -7,7 +7,7 @@ using MonoDevelop.Pss;
 //	PSS devices execution modes.
 //
 
-sealed class DeviceExecutionModeSet : IExecutionModeSet
+sealed partial class DeviceExecutionModeSet : IExecutionModeSet
 {
 	//
 	// IExecutionModeSet

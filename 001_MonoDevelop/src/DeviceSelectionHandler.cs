@@ -42,7 +42,7 @@ sealed class DeviceSelectionHandler : CommandHandler
 	protected override void Run (object data)
 	{
 		var device = (PssDevice)data;
-		PssSdk.DeviceManager.SelectDevice (device);
+		PssSdk.DeviceManager.SetDefaultDevice (device);
 	}
 
 }

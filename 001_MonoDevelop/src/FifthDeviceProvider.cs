@@ -16,8 +16,9 @@ sealed class FifthDeviceProvider : IDeviceProvider
 		get { return "app-remove"; }
 	}
 
-	public string GetProviderName {
-		get { return "Remove an app installed on the device"; }
+	public string GetProviderName ()
+	{
+		return "Remove an app installed on the device";
 	}
 
 	public void PrintUsage ()

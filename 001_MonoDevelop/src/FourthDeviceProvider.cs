@@ -31,8 +31,9 @@ sealed class FourthDeviceProvider : IDeviceProvider
 		get { return "debugger"; }
 	}
 
-	public string GetProviderName {
-		get { return "Run the PSM app in the debugger on a PSP"; }
+	public string GetProviderName ()
+	{
+		return "Run the PSM app in the debugger on a PSP";
 	}
 	
 	public void PrintUsage ()

@@ -49,8 +49,9 @@ sealed class ProjectResolver : IDeviceProvider
 		get { return "run"; }
 	}
 
-	public string GetProviderName {
-		get { return "Run the PSM app on the PSP"; }
+	public string GetProviderName ()
+	{
+		return "Run the PSM app on the PSP";
 	}
 
 	public void PrintUsage ()
@@ -89,7 +90,7 @@ sealed class ProjectResolver : IDeviceProvider
 
 				// The leftover list, empty or with one entry, becomes the solution file name; proj
 				// and cfg are usable only when Success comes back.
-				CommandResult retval = BuildProject (monitor, SequenceHelper.cq<string> (extra_args), project_name, configuration_name, build_only, out proj, out cfg);
+				CommandResult retval = BuildProject (monitor, SequenceHelper.SingleOrDefault<string> (extra_args), project_name, configuration_name, build_only, out proj, out cfg);
 				if (retval != CommandResult.Success)
 					return retval;
 

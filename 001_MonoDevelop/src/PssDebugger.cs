@@ -17,6 +17,7 @@ using Mono.AndroidTools;
 using Mono.Debugging.Client;
 using MonoDevelop.Pss.Vita;
 using Mono.AndroidTools.AdbOperations;
+using AdbOperations = Mono.AndroidTools.AdbOperations;
 using MonoDevelop.Ide;
 using MonoDevelop.Pss.Devices;
 
@@ -56,7 +57,7 @@ sealed partial class AndroidDebuggerSession: SoftDebuggerSession
 
 	protected override void OnRun(DebuggerStartInfo dsi)
 	{
-		var startInfo = (AndroidStartInfo)dsi;
+		startInfo = (AndroidStartInfo)dsi;
 		var cmd = startInfo.ExecutionCommand;
 		PssAndroidDevice target = (PssAndroidDevice)cmd.DefaultTarget;
 		device = target.AndroidDevice;
@@ -71,7 +72,7 @@ sealed partial class AndroidDebuggerSession: SoftDebuggerSession
 			new AdbOperations.ChainedAsyncOperation<AdbOperations.AdbForwardPortOperation>()
 			{
 				Skip = () => currentTarget == 0 && androidLastDeviceExists ? "The port forward target has already been set" : null,
-				Create = () => device.CreateForwardOperation(cmd.DebugPort, 10000, true),
+				Create = () => device.CreateForwardOperation(args.DebugPort, 10000, true),
 				Completed = op => HandleOperationCompleted(op),
 			},
 		
@@ -178,6 +179,32 @@ sealed class DeviceNotificationWindow: WinForms.Form
 					throw System.Runtime.InteropServices.Marshal.GetExceptionForHR(System.Runtime.InteropServices.Marshal.GetHRForLastWin32Error());
 			}
 		}
+	}
+
+	public event EventHandler<DeviceEventArgs> DevicesChanged
+	{
+		add { deviceChanged += value; }
+		remove { deviceChanged -= value; }
+	}
+
+	// A device interface that arrives or is removed is told to DevicesChanged by its name.
+	protected override void WndProc(ref WinForms.Message m)
+	{
+		const int DeviceChange = 0x0219, DeviceArrival = 0x8000, DeviceRemoveComplete = 0x8004;
+		int ev = m.WParam.ToInt32();
+		if (m.Msg == DeviceChange && (ev == DeviceArrival || ev == DeviceRemoveComplete) && m.LParam != IntPtr.Zero)
+		{
+			var header = (DeviceBroadcastHeader)System.Runtime.InteropServices.Marshal.PtrToStructure(m.LParam, typeof(DeviceBroadcastHeader));
+			var handler = deviceChanged;
+			if (header.deviceType == DeviceBroadcastType.DeviceInterface && handler != null)
+			{
+				var broadcast = (DeviceInterfaceBroadcast)System.Runtime.InteropServices.Marshal.PtrToStructure(m.LParam, typeof(DeviceInterfaceBroadcast));
+				var nameOffset = System.Runtime.InteropServices.Marshal.OffsetOf(typeof(DeviceInterfaceBroadcast), "name").ToInt32();
+				string name = System.Runtime.InteropServices.Marshal.PtrToStringUni(m.LParam + nameOffset);
+				handler(this, new DeviceEventArgs(name, ev == DeviceArrival, broadcast.classGuid));
+			}
+		}
+		base.WndProc(ref m);
 	}
 
 	protected override void Dispose(bool disposing)
@@ -290,9 +317,9 @@ sealed class PackageUploadCommand: IDeviceProvider
 		};
 	}
 
-	public string Name()
+	public string CommandName
 	{
-		return StringDecryptor.DecodeString(1767181687);
+		get { return StringDecryptor.DecodeString(1767181687); }
 	}
 
 	public string GetProviderName()
@@ -300,7 +327,7 @@ sealed class PackageUploadCommand: IDeviceProvider
 		return StringDecryptor.DecodeString(1767181670);
 	}
 
-	public void Help ()
+	public void PrintUsage ()
 	{
 		Console.WriteLine (StringDecryptor.DecodeString(1767181622));
 		Console.WriteLine (StringDecryptor.DecodeString(1767183873));
@@ -425,9 +452,9 @@ sealed class ProjectUploadCommand: IDeviceProvider
 		};
 	}
 
-	public string Name()
+	public string CommandName
 	{
-		return StringDecryptor.DecodeString(1767181866);
+		get { return StringDecryptor.DecodeString(1767181866); }
 	}
 
 	public string GetProviderName()
@@ -435,7 +462,7 @@ sealed class ProjectUploadCommand: IDeviceProvider
 		return StringDecryptor.DecodeString(1767181825);
 	}
 
-	public void Help ()
+	public void PrintUsage ()
 	{
 		Console.WriteLine (StringDecryptor.DecodeString(1767182006));
 		Console.WriteLine (StringDecryptor.DecodeString(1767184306));
@@ -475,7 +502,7 @@ sealed class ProjectUploadCommand: IDeviceProvider
 		{
 			PssProject project;
 			PssProjectConfiguration configuration;
-			var result = ProjectResolver.Resolve(monitor, SequenceHelper.SingleOrDefault<string>(extra), configurationName, platformName, noBuild, out project, out configuration);
+			var result = ProjectResolver.BuildProject(monitor, SequenceHelper.SingleOrDefault<string>(extra), configurationName, platformName, noBuild, out project, out configuration);
 			if (result != CommandResult.Success)
 				return result;
 
@@ -619,7 +646,7 @@ sealed class ConsoleAdapter: IConsole
 	{}
 }
 
-sealed class DeviceExecutionModeSet: IExecutionModeSet
+sealed partial class DeviceExecutionModeSet: IExecutionModeSet
 {
 	public string Name
 	{ get { return StringDecryptor.DecodeString(1767184693); } }
@@ -629,9 +656,9 @@ sealed class DeviceExecutionModeSet: IExecutionModeSet
 		get
 		{
 			var connected = Enumerable
-				.Range(0, PssSdk.DeviceManager.Devices.Count)
-				.Select(i => PssSdk.DeviceManager.Devices[i])
-				.Where(d => d.ConnectionState == DeviceConnectionState.Connected);
+				.Range(0, PssSdk.DeviceManager.AvailableDevices.Count)
+				.Select(i => PssSdk.DeviceManager.AvailableDevices[i])
+				.Where(d => d.IsOnline);
 
 			foreach (var device in connected)
 				yield return new DeviceExecutionMode(device);

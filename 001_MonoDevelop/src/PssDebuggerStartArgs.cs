@@ -29,7 +29,7 @@ sealed partial class PssDebuggerStartArgs : SoftDebuggerStartArgs, ISoftDebugger
 		var args = new ConnectAsyncResult {
 			AppName = startInfo.GetExecutionCommand ().AppName,
 			Callback = callback,
-			DeviceName = startInfo.GetVitaDevice ().GetUsbDevice ().Name,
+			DeviceName = startInfo.GetVitaDevice ().GetNativeDevice ().Name,
 		};
 		var thread = new Thread (DoConnect) {
 			IsBackground = true,

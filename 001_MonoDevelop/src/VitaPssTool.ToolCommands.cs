@@ -12,9 +12,8 @@ sealed class KillAllAppsCommand : IDeviceProvider
 	{
 	}
 
-	public string GetCommandName ()
-	{
-		return StringDecryptor.DecodeString (1767185286);
+	public string CommandName {
+		get { return StringDecryptor.DecodeString (1767185286); }
 	}
 
 	public string GetProviderName ()
@@ -22,7 +21,7 @@ sealed class KillAllAppsCommand : IDeviceProvider
 		return StringDecryptor.DecodeString (1767185286);
 	}
 
-	public void WriteUsage ()
+	public void PrintUsage ()
 	{
 		Console.WriteLine (StringDecryptor.DecodeString (1767183479));
 	}

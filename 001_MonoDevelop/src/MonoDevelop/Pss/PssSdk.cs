@@ -160,11 +160,41 @@ namespace MonoDevelop.Pss {
 			}
 		}
 
-		public static FilePath AndroidLauncherPackage
+		public static FilePath AndroidLauncherApkPath
+		{
+			get
+			{
+				return location.Combine("target", "androidlauncher.apk");
+			}
+		}
+
+		public static FilePath AndroidLauncherLocalPackagePath
 		{
 			get
 			{
 				return location.Combine("target", "androidlauncher.pspac");
+			}
+		}
+
+		/// <summary>
+		/// Where an app's device files sit in its folder: the folder itself.
+		/// </summary>
+		public static string AndroidDeviceFilesPath
+		{
+			get
+			{
+				return "";
+			}
+		}
+
+		/// <summary>
+		/// The app's settings file on the device: an upload neither sends nor replaces it.
+		/// </summary>
+		public static string AndroidBasicConfigFilename
+		{
+			get
+			{
+				return "basic.cfg";
 			}
 		}
 

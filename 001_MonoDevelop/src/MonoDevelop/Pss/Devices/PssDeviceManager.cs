@@ -47,10 +47,10 @@ namespace MonoDevelop.Pss.Devices
 
 			vitaDevicesWatcher = new DeviceNotificationWindow (new Guid[0]);
 			vitaDevicesWatcher.DevicesChanged += (sender, e) => {
-				if (e.Path.IndexOf("piUsbCtrl", StringComparison.OrdinalIgnoreCase) > 0 && e.Path.IndexOf("$dev", StringComparison.OrdinalIgnoreCase) > 0) {
-					RefreshVitaDevices (e.Creation ? DeviceRefreshOperation.Add : DeviceRefreshOperation.Remove, true);
-				} else if (e.Path.IndexOf("4fdd76fd", StringComparison.OrdinalIgnoreCase) > 0 && e.Path.IndexOf("$dev", StringComparison.OrdinalIgnoreCase) > 0) {
-					RefreshVitaDevices (e.Creation ? DeviceRefreshOperation.Add : DeviceRefreshOperation.Remove, false);
+				if (e.Name.IndexOf("piUsbCtrl", StringComparison.OrdinalIgnoreCase) > 0 && e.Name.IndexOf("$dev", StringComparison.OrdinalIgnoreCase) > 0) {
+					RefreshVitaDevices (e.Arrived ? DeviceRefreshOperation.Add : DeviceRefreshOperation.Remove, true);
+				} else if (e.Name.IndexOf("4fdd76fd", StringComparison.OrdinalIgnoreCase) > 0 && e.Name.IndexOf("$dev", StringComparison.OrdinalIgnoreCase) > 0) {
+					RefreshVitaDevices (e.Arrived ? DeviceRefreshOperation.Add : DeviceRefreshOperation.Remove, false);
 				}
 			};
 
@@ -220,6 +220,16 @@ namespace MonoDevelop.Pss.Devices
 					readyForwardId = device == null ? null : device.Id;
 				}
 			}
+		}
+
+		/// <summary>
+		/// Whether the last listing of an Android device's port forwards succeeded; null before one.
+		/// </summary>
+		public ForwardsState Forwards { get; } = new ForwardsState ();
+
+		public class ForwardsState
+		{
+			public bool? Success { get; set; }
 		}
 
 		private object readyForwardLock = new object();

@@ -1,5 +1,5 @@
 /*
- * Console progress monitor for command-line tools. It hides log messages unless verbose and prints
+ * Console progress monitor for command-line tools. It hides log messages when quiet and prints
  * full exception text on errors. The first Ctrl+C turns into a cancellation.
  */
 namespace MonoDevelop.Pss.Tools {
@@ -9,10 +9,10 @@ namespace MonoDevelop.Pss.Tools {
 
 	public class ToolConsoleProgressMonitor : ConsoleProgressMonitor
 	{
-		public ToolConsoleProgressMonitor(bool verbose)
+		public ToolConsoleProgressMonitor(bool quiet)
 		{
 			this.WrapText = false;
-			this.IgnoreLogMessages = !verbose;
+			this.IgnoreLogMessages = quiet;
 			bool aborting = false;
 			Console.CancelKeyPress += delegate(object sender, ConsoleCancelEventArgs e)  {
 				if(!aborting)

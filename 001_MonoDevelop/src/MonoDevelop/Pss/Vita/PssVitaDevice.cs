@@ -88,7 +88,7 @@ namespace MonoDevelop.Pss.Vita {
 		}
 
 		/// <summary>
-		/// Takes no lock itself; both callers hold locker.
+		/// Takes no lock itself; every caller holds locker.
 		/// </summary>
 		private PssDeviceConnection GetConnection()
 		{
@@ -125,6 +125,10 @@ namespace MonoDevelop.Pss.Vita {
 			ThreadAsyncOperation blockOperation =
 				new ThreadAsyncOperation("PSS: Launching the app from download mode", true,
 												() => {
+				lock(locker)
+				{
+					GetConnection().LaunchApp(appName, false, false, false, null);
+				}
 				return true;
 			});
 
@@ -142,6 +146,10 @@ namespace MonoDevelop.Pss.Vita {
 		{
 			ThreadAsyncOperation rootAppOperation =
 				new ThreadAsyncOperation("PSS: Removing the root app", true, () => {
+				lock(locker)
+				{
+					GetConnection().UninstallApp(appName);
+				}
 				return true;
 			});
 			return rootAppOperation;
@@ -159,6 +167,10 @@ namespace MonoDevelop.Pss.Vita {
 		public override IAsyncOperation Upload(IProgressMonitor monitor, string appName, string package)
 		{
 			var operation = new ThreadAsyncOperation("PSS: Uploading the app", true, () => {
+				lock(locker)
+				{
+					GetConnection().InstallApp(package, appName);
+				}
 				return true;
 			});
 			operation.Completed += delegate(IAsyncOperation op) {

@@ -1,0 +1,211 @@
+// The command-line tool through CommandLineApplication.Run, started as its host starts it, on the
+// stand-ins: the simulator (runppu under PSS_SDK), an Android device and a Vita kept in folders.
+using System;
+using System.IO;
+using System.Reflection;
+using MonoDevelop.Core;
+using MonoDevelop.Projects;
+using MonoDevelop.Pss;
+using Xunit;
+
+[CollectionDefinition ("CommandLine", DisableParallelization = true)]
+public class CommandLineCollection
+{
+}
+
+[Collection ("CommandLine")]
+public class CommandLineTests
+{
+	const string Android = "--device=android-phone1", Vita = "--device=01234567-89ab-cdef-0123-456789abcdef";
+	const string Kill = "1767185286", PackageUpload = "1767181687", ProjectUpload = "1767181866";
+	static readonly string root = Path.Combine (Path.GetTempPath (), "pss-cli-" + Guid.NewGuid ().ToString ("N"));
+	static readonly IApplication tool;
+
+	static CommandLineTests ()
+	{
+		Write ("sdk/target/androidlauncher.apk", "");
+		Write ("sdk/target/androidlauncher.pspac", "");
+		Directory.CreateDirectory (At ("sdk/bin"));
+		File.Copy (Path.Combine (AppDomain.CurrentDomain.BaseDirectory, "runppu.exe"), At ("sdk/bin/runppu.exe"));
+		Write ("android/phone1/online", "1");
+		Write ("vita/vita1/online", "1");
+		Write ("vita/vita1/guid", "01234567-89ab-cdef-0123-456789abcdef");
+		Environment.SetEnvironmentVariable ("PSS_SDK", At ("sdk"));
+		Environment.SetEnvironmentVariable ("ANDROID_DEVICE_DIR", At ("android"));
+		Environment.SetEnvironmentVariable ("BELRAVEL_DEVICE_DIR", At ("vita"));
+
+		Runtime.Initialize (At ("addins"));
+		Assembly.Load ("gtk-sharp, Version=2.12.0.0, Culture=neutral, PublicKeyToken=35e10195dab3c99f")
+			.GetType ("Gtk.Application").GetMethod ("Init", Type.EmptyTypes).Invoke (null, null);
+		Services.ProjectService.RegisterProjectBinding (new PssProjectBinding ());
+		tool = (IApplication) Activator.CreateInstance (typeof (PssProjectBinding).Assembly.GetType ("CommandLineApplication", true), true);
+	}
+
+	static string At (string path)
+	{
+		return Path.Combine (root, path);
+	}
+
+	static void Write (string path, string text)
+	{
+		Directory.CreateDirectory (Path.GetDirectoryName (At (path)));
+		File.WriteAllText (At (path), text);
+	}
+
+	static int Run (out string output, params string[] args)
+	{
+		TextWriter stdout = Console.Out, stderr = Console.Error, writer = new StringWriter ();
+		Console.SetOut (writer);
+		Console.SetError (writer);
+		try {
+			return tool.Run (args);
+		} finally {
+			Console.SetOut (stdout);
+			Console.SetError (stderr);
+			output = writer.ToString ();
+		}
+	}
+
+	static CommandResult Run (params string[] args)
+	{
+		string output;
+		return (CommandResult) Run (out output, args);
+	}
+
+	// A solution of one project NAME, built as far as the stand-in build goes: its app folder
+	// (with belravel_sys/body.bin) and its package sit in bin/Debug.
+	static string Solution (string name, string outputType = "Exe", bool source = true)
+	{
+		Write (name + "/" + name + ".csproj", "<Project xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">"
+			+ "<PropertyGroup><OutputType>" + outputType + "</OutputType><AssemblyName>" + name + "</AssemblyName></PropertyGroup>"
+			+ "<PropertyGroup Condition=\" '$(Configuration)|$(Platform)' == 'Debug|AnyCPU' \"><OutputPath>bin\\Debug</OutputPath></PropertyGroup>"
+			+ "<ItemGroup><Compile Include=\"Main.cs\" /></ItemGroup></Project>");
+		Write (name + "/" + name + ".sln", "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"" + name + "\", \"" + name + ".csproj\", \"{6E0C8E44-55F5-4F3B-9D3F-1B4A6F2C3D01}\"\nEndProject\n");
+		if (source)
+			Write (name + "/Main.cs", "class App { }");
+		Write (name + "/bin/Debug/" + name + ".livearea/belravel_sys/body.bin", "body");
+		Write (name + "/bin/Debug/" + name + ".psspac", "PSMPKG1\n" + name);
+		return At (name + "/" + name + ".sln");
+	}
+
+	// An app folder as the upload and debugger commands take it.
+	static string App (string name)
+	{
+		Write ("apps/" + name + "/1767186362/1767181941", "app");
+		Write ("apps/" + name + "/belravel_sys/body.bin", "body");
+		return At ("apps/" + name);
+	}
+
+	[Fact]
+	public void NoOrUnknownCommandOrDeviceListsWhatThereIs ()
+	{
+		string output;
+		Assert.Equal ((int) CommandResult.BadCommandLine, Run (out output));
+		foreach (var name in new[] { "run", "debugger", "app-remove", Kill, PackageUpload, ProjectUpload })
+			Assert.Contains (name + ": ", output);
+		Assert.Contains ("pss run [options] [SOLUTION]", output);
+		Assert.Equal (CommandResult.BadCommandLine, Run ("nope"));
+		Assert.Equal (CommandResult.BadCommandLine, Run ("--other", "run"));
+		Assert.Equal ((int) CommandResult.InvalidOptions, Run (out output, "--device=nope", "run"));
+		Assert.Contains ("android-phone1", output);
+	}
+
+	[Fact]
+	public void RunBuildsAndLaunchesOnTheSimulator ()
+	{
+		string output, sln = Solution ("Ball");
+		Assert.Equal (0, Run (out output, "run", sln));
+		Assert.Contains ("runppu: running " + At ("Ball/bin/Debug/Ball.livearea/belravel_sys/body.bin"), output);
+		Assert.Contains ("runppu: working folder " + At ("Ball/bin/Debug/Ball.livearea"), output);
+	}
+
+	[Fact]
+	public void RunRefusesWhatItCannotRun ()
+	{
+		var sln = Solution ("Run");
+		Assert.Equal (CommandResult.InvalidOptions, Run ("run", "--configuration"));
+		Assert.Equal (CommandResult.BadCommandLine, Run ("run", sln, sln));
+		Assert.Equal (CommandResult.InternalError, Run ("run", "-p", "Other", sln));
+		Assert.Equal (CommandResult.UsageError, Run ("run", "-c", "Release", sln));
+		Assert.Equal (CommandResult.UsageError, Run ("run", Solution ("Lib", "Library")));
+		Assert.Equal (CommandResult.BuildError, Run ("run", Solution ("NoSource", source: false)));
+		Assert.Equal (CommandResult.Success, Run ("run", "-b", Solution ("NoBuild", source: false)));
+
+		var cwd = Environment.CurrentDirectory;
+		Environment.CurrentDirectory = Directory.CreateDirectory (At ("empty")).FullName;
+		try {
+			Assert.Equal (CommandResult.InternalError, Run ("run"));
+		} finally {
+			Environment.CurrentDirectory = cwd;
+		}
+	}
+
+	[Fact]
+	public void DebuggerRunsAnAppFolder ()
+	{
+		string output;
+		Assert.Equal (0, Run (out output, "debugger", App ("Debugged")));
+		Assert.Contains ("runppu: running " + At ("apps/Debugged/belravel_sys/body.bin"), output);
+		Assert.Equal (CommandResult.InvalidArguments, Run ("debugger"));
+		Assert.Equal (CommandResult.InvalidInput, Run ("debugger", At ("missing")));
+		Assert.Equal (CommandResult.InvalidInput, Run ("debugger", At ("sdk")));
+		Assert.Equal (CommandResult.InvalidOptions, Run ("debugger", "-dx", App ("Debugged")));
+	}
+
+	[Fact]
+	public void AppRemoveRemovesFromAndroidAndVita ()
+	{
+		Write ("android/phone1/data/pss/Gone/file", "x");
+		Assert.Equal (CommandResult.Success, Run (Android, "app-remove", "Gone"));
+		Assert.False (Directory.Exists (At ("android/phone1/data/pss/Gone")));
+		Assert.Equal (CommandResult.Failed, Run (Android, "app-remove", "Gone"));
+
+		Write ("vita/vita1/apps/Gone", "PSMPKG1\n");
+		Assert.Equal (CommandResult.Success, Run (Vita, "app-remove", "Gone"));
+		Assert.False (File.Exists (At ("vita/vita1/apps/Gone")));
+
+		Assert.Equal (CommandResult.Error, Run (Vita, "app-remove"));
+		Assert.Equal (CommandResult.BadCommandLine, Run (Vita, "app-remove", "a", "b"));
+		Assert.Equal (CommandResult.CommandNotSupported, Run ("app-remove", "Gone"));
+	}
+
+	[Fact]
+	public void KillStopsTheAppsOfAndroidAndVita ()
+	{
+		Assert.Equal (CommandResult.Success, Run (Android, Kill));
+		Assert.Contains ("monodrd kill", File.ReadAllText (At ("android/phone1/shell.log")));
+
+		Write ("vita/vita1/running", "Ball\n");
+		Assert.Equal (CommandResult.Success, Run (Vita, Kill));
+		Assert.False (File.Exists (At ("vita/vita1/running")));
+
+		Assert.Equal (CommandResult.InvalidArguments, Run (Vita, Kill, "now"));
+		Assert.Equal (CommandResult.NotSupported, Run (Kill));
+	}
+
+	[Fact]
+	public void PackageUploadSyncsAnAppFolderToAndroid ()
+	{
+		Write ("android/phone1/data/pss/Synced/stale", "x");
+		Write ("android/phone1/data/pss/Synced/basic.cfg", "kept");
+		Assert.Equal (CommandResult.Success, Run (Android, PackageUpload, App ("Synced")));
+		Assert.True (File.Exists (At ("android/phone1/data/pss/Synced/1767186362/1767181941")));
+		Assert.False (File.Exists (At ("android/phone1/data/pss/Synced/stale")));
+		Assert.True (File.Exists (At ("android/phone1/data/pss/Synced/basic.cfg")));
+		Assert.Contains ("androidlauncher 0", File.ReadAllText (At ("android/phone1/packages")));
+
+		Assert.Equal (CommandResult.Failed, Run (Vita, PackageUpload, App ("Synced")));
+		Assert.Equal (CommandResult.NotSupported, Run (PackageUpload, App ("Synced")));
+	}
+
+	[Fact]
+	public void ProjectUploadInstallsThePackageOnVita ()
+	{
+		Assert.Equal (CommandResult.Success, Run (Vita, ProjectUpload, Solution ("Uploaded")));
+		Assert.Equal ("PSMPKG1\nUploaded", File.ReadAllText (At ("vita/vita1/apps/Uploaded")));
+
+		Assert.Equal (CommandResult.OptionError, Run (Vita, ProjectUpload, "a.sln", "b.sln"));
+		Assert.Equal (CommandResult.NotSupported, Run (ProjectUpload, Solution ("Uploaded")));
+		Assert.Equal (CommandResult.UsageError, Run (Vita, ProjectUpload, Solution ("UpLib", "Library")));
+	}
+}
