@@ -2,11 +2,8 @@
 // stand-ins: the simulator (runppu under PSS_SDK), an Android device and a Vita kept in folders.
 using System;
 using System.IO;
-using System.Reflection;
-using MonoDevelop.Core;
-using MonoDevelop.Projects;
-using MonoDevelop.Pss;
 using Xunit;
+using static PssTestHost;
 
 [CollectionDefinition ("CommandLine", DisableParallelization = true)]
 public class CommandLineCollection
@@ -18,39 +15,6 @@ public class CommandLineTests
 {
 	const string Android = "--device=android-phone1", Vita = "--device=01234567-89ab-cdef-0123-456789abcdef";
 	const string Kill = "1767185286", PackageUpload = "1767181687", ProjectUpload = "1767181866";
-	static readonly string root = Path.Combine (Path.GetTempPath (), "pss-cli-" + Guid.NewGuid ().ToString ("N"));
-	static readonly IApplication tool;
-
-	static CommandLineTests ()
-	{
-		Write ("sdk/target/androidlauncher.apk", "");
-		Write ("sdk/target/androidlauncher.pspac", "");
-		Directory.CreateDirectory (At ("sdk/bin"));
-		File.Copy (Path.Combine (AppDomain.CurrentDomain.BaseDirectory, "runppu.exe"), At ("sdk/bin/runppu.exe"));
-		Write ("android/phone1/online", "1");
-		Write ("vita/vita1/online", "1");
-		Write ("vita/vita1/guid", "01234567-89ab-cdef-0123-456789abcdef");
-		Environment.SetEnvironmentVariable ("PSS_SDK", At ("sdk"));
-		Environment.SetEnvironmentVariable ("ANDROID_DEVICE_DIR", At ("android"));
-		Environment.SetEnvironmentVariable ("BELRAVEL_DEVICE_DIR", At ("vita"));
-
-		Runtime.Initialize (At ("addins"));
-		Assembly.Load ("gtk-sharp, Version=2.12.0.0, Culture=neutral, PublicKeyToken=35e10195dab3c99f")
-			.GetType ("Gtk.Application").GetMethod ("Init", Type.EmptyTypes).Invoke (null, null);
-		Services.ProjectService.RegisterProjectBinding (new PssProjectBinding ());
-		tool = (IApplication) Activator.CreateInstance (typeof (PssProjectBinding).Assembly.GetType ("CommandLineApplication", true), true);
-	}
-
-	static string At (string path)
-	{
-		return Path.Combine (root, path);
-	}
-
-	static void Write (string path, string text)
-	{
-		Directory.CreateDirectory (Path.GetDirectoryName (At (path)));
-		File.WriteAllText (At (path), text);
-	}
 
 	static int Run (out string output, params string[] args)
 	{
@@ -58,7 +22,7 @@ public class CommandLineTests
 		Console.SetOut (writer);
 		Console.SetError (writer);
 		try {
-			return tool.Run (args);
+			return Tool.Run (args);
 		} finally {
 			Console.SetOut (stdout);
 			Console.SetError (stderr);
@@ -70,30 +34,6 @@ public class CommandLineTests
 	{
 		string output;
 		return (CommandResult) Run (out output, args);
-	}
-
-	// A solution of one project NAME, built as far as the stand-in build goes: its app folder
-	// (with belravel_sys/body.bin) and its package sit in bin/Debug.
-	static string Solution (string name, string outputType = "Exe", bool source = true)
-	{
-		Write (name + "/" + name + ".csproj", "<Project xmlns=\"http://schemas.microsoft.com/developer/msbuild/2003\">"
-			+ "<PropertyGroup><OutputType>" + outputType + "</OutputType><AssemblyName>" + name + "</AssemblyName></PropertyGroup>"
-			+ "<PropertyGroup Condition=\" '$(Configuration)|$(Platform)' == 'Debug|AnyCPU' \"><OutputPath>bin\\Debug</OutputPath></PropertyGroup>"
-			+ "<ItemGroup><Compile Include=\"Main.cs\" /></ItemGroup></Project>");
-		Write (name + "/" + name + ".sln", "Project(\"{FAE04EC0-301F-11D3-BF4B-00C04F79EFBC}\") = \"" + name + "\", \"" + name + ".csproj\", \"{6E0C8E44-55F5-4F3B-9D3F-1B4A6F2C3D01}\"\nEndProject\n");
-		if (source)
-			Write (name + "/Main.cs", "class App { }");
-		Write (name + "/bin/Debug/" + name + ".livearea/belravel_sys/body.bin", "body");
-		Write (name + "/bin/Debug/" + name + ".psspac", "PSMPKG1\n" + name);
-		return At (name + "/" + name + ".sln");
-	}
-
-	// An app folder as the upload and debugger commands take it.
-	static string App (string name)
-	{
-		Write ("apps/" + name + "/1767186362/1767181941", "app");
-		Write ("apps/" + name + "/belravel_sys/body.bin", "body");
-		return At ("apps/" + name);
 	}
 
 	[Fact]
