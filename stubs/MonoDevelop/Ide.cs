@@ -1,6 +1,6 @@
 // Stand-in for the IDE host's workbench API (MonoDevelop.Ide and its Gui namespaces, and the
-// MonoDevelop.Components ones): the members the add-in calls, with plain behaviour and the Gtk#
-// widgets the add-in's classes derive from.
+// MonoDevelop.Components ones): the members the add-in and the host program call, with plain
+// behaviour and the Gtk# widgets the add-in's classes derive from; a pad shows in a window of its own.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -27,9 +27,19 @@ namespace MonoDevelop.Ide
 	public class Workbench
 	{
 		public ProgressMonitorManager ProgressMonitors { get; } = new ProgressMonitorManager ();
+
+		// Shows a pad in a window of its own: its toolbar above its control.
+		public Gui.Pad AddPad (Gui.AbstractPadContent content, string id, string label)
+		{
+			var pad = new Gui.Pad (label);
+			content.Initialize (pad);
+			pad.Box.PackStart (content.Control, true, true, 0);
+			pad.Window.ShowAll ();
+			return pad;
+		}
 	}
 
-	// Every monitor it gives writes to the console; a monitor is its own pad.
+	// Every monitor it gives writes to the console, the status bar's errors only; a monitor is its own pad.
 	public class ProgressMonitorManager
 	{
 		public IProgressMonitor GetOutputProgressMonitor (string title, string icon, bool bringToFront, bool allowMonitorReuse)
@@ -44,7 +54,7 @@ namespace MonoDevelop.Ide
 
 		public IProgressMonitor GetStatusProgressMonitor (string title, string icon, bool showErrorDialogs, bool showTaskTitle, bool lockGui, object statusSourcePad)
 		{
-			return new ConsoleProgressMonitor ();
+			return new ConsoleProgressMonitor { IgnoreLogMessages = true };
 		}
 	}
 
@@ -76,18 +86,33 @@ namespace MonoDevelop.Ide
 		public int DefaultButton { get; set; }
 	}
 
-	// With no one to answer, an alert is written to the console and given its default button.
+	// An alert is a modal dialog (also written to the console) until a button is pressed or its
+	// cancellation token is cancelled, which gives no button.
 	public static class MessageService
 	{
 		public static AlertButton GenericAlert (GenericMessage message)
 		{
 			Console.Error.WriteLine ("{0}: {1}", message.Text, message.SecondaryText);
-			return message.Buttons.Count > 0 ? message.Buttons [message.DefaultButton] : null;
+			var dialog = new Gtk.MessageDialog (null, Gtk.DialogFlags.Modal, Gtk.MessageType.Warning, Gtk.ButtonsType.None, message.Text) { SecondaryText = message.SecondaryText };
+			for (int i = 0; i < message.Buttons.Count; i++)
+				dialog.AddButton (message.Buttons [i].Label, i);
+			dialog.DefaultResponse = (Gtk.ResponseType) message.DefaultButton;
+			int response;
+			using (message.CancellationToken.Register (() => Gtk.Application.Invoke (delegate { dialog.Respond (Gtk.ResponseType.None); })))
+				response = dialog.Run ();
+			dialog.Destroy ();
+			return response >= 0 && response < message.Buttons.Count ? message.Buttons [response] : null;
 		}
 	}
 
 	public static class DispatchService
 	{
+		public static void RunPendingEvents ()
+		{
+			while (Gtk.Application.EventsPending ())
+				Gtk.Application.RunIteration ();
+		}
+
 		public static void GuiDispatch (Action action)
 		{
 			Gtk.Application.Invoke (delegate { action (); });
@@ -100,6 +125,26 @@ namespace MonoDevelop.Ide.Gui
 	public interface IPadWindow
 	{
 		DockItemToolbar GetToolbar (Gtk.PositionType position);
+	}
+
+	public class Pad : IPadWindow
+	{
+		readonly DockItemToolbar toolbar = new DockItemToolbar ();
+
+		internal Pad (string title)
+		{
+			Window = new Gtk.Window (title) { DefaultWidth = 640, DefaultHeight = 360 };
+			Window.Add (Box = new Gtk.VBox ());
+			Box.PackStart (toolbar, false, false, 0);
+		}
+
+		public Gtk.Window Window { get; private set; }
+		internal Gtk.VBox Box { get; private set; }
+
+		public DockItemToolbar GetToolbar (Gtk.PositionType position)
+		{
+			return toolbar;
+		}
 	}
 
 	public abstract class AbstractPadContent
@@ -221,6 +266,22 @@ namespace MonoDevelop.Components.Commands
 
 		protected virtual void Run (object dataItem)
 		{
+		}
+
+		// What the IDE's command manager calls when it shows a command and when it runs it.
+		public void InternalUpdate (CommandInfo info)
+		{
+			Update (info);
+		}
+
+		public void InternalUpdate (CommandArrayInfo info)
+		{
+			Update (info);
+		}
+
+		public void InternalRun (object dataItem)
+		{
+			Run (dataItem);
 		}
 	}
 }

@@ -233,10 +233,24 @@ namespace MonoDevelop.Projects
 			return conf != null ? conf.CompiledOutputName : null;
 		}
 
+		// The time the compiled assembly was written.
 		protected virtual DateTime OnGetLastBuildTime (ConfigurationSelector configuration)
 		{
-			string file = GetOutputFileName (configuration);
+			var conf = GetConfiguration (configuration) as DotNetProjectConfiguration;
+			string file = conf != null ? conf.CompiledOutputName : null;
 			return file != null && File.Exists (file) ? File.GetLastWriteTime (file) : DateTime.MinValue;
+		}
+
+		public bool NeedsBuilding (ConfigurationSelector configuration)
+		{
+			return CheckNeedsBuild (configuration);
+		}
+
+		public ProjectFile AddFile (string fileName)
+		{
+			var file = new ProjectFile (fileName, GetDefaultBuildAction (fileName));
+			Files.Add (file);
+			return file;
 		}
 
 		protected virtual bool CheckNeedsBuild (ConfigurationSelector configuration)
@@ -304,6 +318,11 @@ namespace MonoDevelop.Projects
 		protected virtual ExecutionCommand CreateExecutionCommand (ConfigurationSelector configSel, DotNetProjectConfiguration configuration)
 		{
 			return null;
+		}
+
+		public void Execute (IProgressMonitor monitor, ExecutionContext context, ConfigurationSelector configuration)
+		{
+			DoExecute (monitor, context, configuration);
 		}
 
 		// Runs the project's execution command through the context's handler and waits for it.

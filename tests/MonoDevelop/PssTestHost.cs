@@ -16,6 +16,7 @@ static class PssTestHost
 	{
 		Write ("sdk/target/androidlauncher.apk", "");
 		Write ("sdk/target/androidlauncher.pspac", "");
+		Write ("sdk/target/launcher_param.h", "3");
 		Directory.CreateDirectory (At ("sdk/bin"));
 		File.Copy (Path.Combine (AppDomain.CurrentDomain.BaseDirectory, "runppu.exe"), At ("sdk/bin/runppu.exe"));
 		Write ("android/phone1/online", "1");

@@ -84,6 +84,18 @@ namespace MonoDevelop.Pss
 			currentOperation.Completed += UpdateLogCompleted;
 		}
 
+		// A Bin lays out no child of its own: the log view takes the pad's whole size.
+		protected override void OnSizeRequested (ref Requisition requisition)
+		{
+			requisition = logView.SizeRequest ();
+		}
+
+		protected override void OnSizeAllocated (Gdk.Rectangle allocation)
+		{
+			base.OnSizeAllocated (allocation);
+			logView.SizeAllocate (allocation);
+		}
+
 		protected override void OnDestroyed ()
 		{
 			base.OnDestroyed ();

@@ -168,7 +168,7 @@ namespace MonoDevelop.Pss {
 			}
 		}
 
-		public static FilePath AndroidLauncherLocalPackagePath
+		public static FilePath AndroidLauncherPackage
 		{
 			get
 			{

@@ -44,7 +44,7 @@ namespace MonoDevelop.Pss.Android
                                                         Create =
                                                             () => new AdbInstallPackageOperation (device.AndroidDevice,
                                                                                                   PssSdk.
-                                                                                                      AndroidLauncherLocalPackagePath)
+                                                                                                      AndroidLauncherPackage)
                                                     },
                                                     new ChainedAsyncOperation<AdbSyncItemsOperation> {
                                                         Create =
@@ -53,15 +53,15 @@ namespace MonoDevelop.Pss.Android
                                                                                                  PssAndroidDevice.
                                                                                                      GetAppInstallRoot ().
                                                                                                      TrimStart ('/'),
-                                                                                                 appDirectory))
+                                                                                                 appDirectory, appName))
                                                     }
                                                     );
         }
 
-        AdbSyncDirectory CreateSyncDirectoryRoot (string device, FilePath appDirectory)
+        AdbSyncDirectory CreateSyncDirectoryRoot (string device, FilePath appDirectory, string appName)
         {
             var appPath =
-                AdbSyncDirectory.FromLocalDirectory (appDirectory.Combine (new[] {PssSdk.AndroidDeviceFilesPath}), null,
+                AdbSyncDirectory.FromLocalDirectory (appDirectory.Combine (new[] {PssSdk.AndroidDeviceFilesPath}), appName,
                                                      AdbSyncAction.ReplaceDirectory, true,
                                                      file => file.Name != PssSdk.AndroidBasicConfigFilename);
             appPath.Add (new AdbSyncEntry (PssSdk.AndroidBasicConfigFilename, AdbSyncAction.Ignore));
@@ -79,7 +79,7 @@ namespace MonoDevelop.Pss.Android
         bool PackageIsMatchingLauncher (AndroidInstalledPackage pkg)
         {
             return pkg.Name == PssSdk.AndroidLauncherName && PssSdk.AndroidLauncherVersion != 0 &&
-                   pkg.Version != PssSdk.AndroidLauncherVersion;
+                   pkg.Version == PssSdk.AndroidLauncherVersion;
         }
 
         bool PackageIsPremadeLauncher (AndroidInstalledPackage pkg)
