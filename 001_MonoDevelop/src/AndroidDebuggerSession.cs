@@ -1,9 +1,10 @@
 /*
- * The Android session's steps: once the adb steps of OnRun are done, the session listens for the
- * debugger and starts the app with the debugger agent pointed at the forwarded port. A failed or
- * cancelled step ends the session; the end cancels what still runs.
+ * The Android session's other half. The session listens on its port and the app starts with its
+ * debugger agent pointed at that port; the adb steps of OnRun then forward the port, find the
+ * process the debugger launched and check the forwards, and the app's agent connects to the
+ * listening session. A step that fails or is cancelled, or the target's exit, ends the session and
+ * cancels what still runs.
  */
-using Mono.Debugging.Client;
 using Mono.Debugging.Soft;
 
 using MonoDevelop.Core;
@@ -14,7 +15,7 @@ using AdbOperations = Mono.AndroidTools.AdbOperations;
 
 sealed partial class AndroidDebuggerSession
 {
-	AndroidStartInfo startInfo;
+	PssDebuggerStartInfo startInfo;
 
 	AdbOperations.ChainedAsyncOperationSequence AsyncOperationManager {
 		get { return operations; }
@@ -22,6 +23,13 @@ sealed partial class AndroidDebuggerSession
 
 	bool Exited {
 		get { return HasExited; }
+	}
+
+	void StartApp (string appName, SoftDebuggerRemoteArgs args)
+	{
+		StartListening (startInfo);
+		clientListenerOperation = new AdbOperations.AdbShellOperation (device, PssAndroidDevice.GetStartAppCommand (appName,
+			"--debugger-agent=transport=dt_socket,address=127.0.0.1:" + args.DebugPort));
 	}
 
 	// The step has nothing to go on with: it and the steps after it are cancelled.
@@ -36,20 +44,12 @@ sealed partial class AndroidDebuggerSession
 	{
 		if (isCleaningUp)
 			return;
-		if (HasExited || !op.Success) {
-			CleanUp ();
-			if (!HasExited)
-				OnTargetEvent (new TargetEventArgs (TargetEventType.TargetExited));
-		} else if (op is AdbOperations.AdbForwardPortOperation) {
+		if (Exited || !op.Success)
+			EndSession ();
+		else if (op is AdbOperations.AdbForwardPortOperation)
 			PssSdk.DeviceManager.SetLastForwardedAndroidDevice ((PssAndroidDevice) startInfo.Device);
-		} else if (op == operations) {
-			StartListening (startInfo);
-			var port = ((SoftDebuggerRemoteArgs) startInfo.StartArgs).DebugPort;
-			clientListenerOperation = new AdbOperations.AdbShellOperation (device, PssAndroidDevice.GetStartAppCommand (
-				startInfo.ExecutionCommand.AppName, "--debugger-agent=transport=dt_socket,address=127.0.0.1:" + port));
-		} else if (!(op is AdbOperations.AdbShellOperation)) {
+		else if (op != operations && !(op is AdbOperations.AdbShellOperation))
 			PssSdk.DeviceManager.Forwards.Success = op.Success;
-		}
 	}
 
 	void CleanUp ()

@@ -42,7 +42,7 @@ sealed class AndroidDebuggerEngine: IDebuggerEngine
 	public DebuggerStartInfo CreateDebuggerStartInfo(ExecutionCommand command)
 	{
 		var pssCommand = (PssExecutionCommand)command;
-		var si = new AndroidStartInfo(pssCommand.DefaultTarget, pssCommand);
+		var si = new PssDebuggerStartInfo(pssCommand.DefaultTarget, pssCommand);
 		SoftDebuggerEngine.SetUserAssemblyNames(si, pssCommand.UserAssemblyPaths);
 		return si;
 	}
@@ -57,7 +57,7 @@ sealed partial class AndroidDebuggerSession: SoftDebuggerSession
 
 	protected override void OnRun(DebuggerStartInfo dsi)
 	{
-		startInfo = (AndroidStartInfo)dsi;
+		startInfo = (PssDebuggerStartInfo)dsi;
 		var cmd = startInfo.ExecutionCommand;
 		PssAndroidDevice target = (PssAndroidDevice)cmd.DefaultTarget;
 		device = target.AndroidDevice;
@@ -112,6 +112,7 @@ sealed partial class AndroidDebuggerSession: SoftDebuggerSession
 		operations.Completed += (op) => HandleOperationCompleted(operations);
 		TargetExited += (s, a) => HandleOperationCompleted(operations);
 
+		StartApp(cmd.AppName, args);
 		operations.Start();
 	}
 
@@ -255,9 +256,9 @@ sealed class DeviceNotificationWindow: WinForms.Form
 	}
 }
 
-sealed class AndroidStartInfo: SoftDebuggerStartInfo
+sealed class PssDebuggerStartInfo: SoftDebuggerStartInfo
 {
-	public AndroidStartInfo (PssDevice device, PssExecutionCommand command)
+	public PssDebuggerStartInfo (PssDevice device, PssExecutionCommand command)
 		: base (new SoftDebuggerListenArgs(command.AppName, IPAddress.Loopback, 10000))
 	{
 		this.Device = device;

@@ -80,18 +80,18 @@ namespace Mono.AndroidTools.AdbOperations
 
 	public class AdbForwardPortOperation : AsyncWrapperOperation
 	{
-		internal AdbForwardPortOperation (AndroidDevice device, int localPort, int remotePort)
-			: base (() => File.AppendAllText (device.Local ("forwards"), "tcp:" + localPort + " tcp:" + remotePort + "\n"))
+		internal AdbForwardPortOperation (AndroidDevice device, int localPort, int remotePort, bool replace)
+			: base (() => device.Forward (localPort, remotePort, replace))
 		{
 		}
 	}
 
-	// No process runs on the plain device, so none is found.
+	// The process the debugger launched on the device; none found leaves ProcessId null.
 	public class AdbGetProcessIdOperation : AsyncWrapperOperation
 	{
-		internal AdbGetProcessIdOperation ()
+		internal AdbGetProcessIdOperation (AndroidDevice device, bool wait)
 		{
-			Run (() => ProcessId = null);
+			Run (() => ProcessId = device.ProcessLaunchedByDebugger (wait));
 		}
 
 		public string ProcessId { get; private set; }

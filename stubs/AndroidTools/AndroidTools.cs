@@ -4,7 +4,9 @@
  * the device's ID; its file "online" holds 1 when the device is online). A device path /p is the
  * device folder's p. Sync copies files in, shell `rm -r` removes, installed packages are the lines
  * "NAME VERSION" of the file "packages"; other shell commands (`am start` too) are added to the
- * file "shell.log" and echoed. The device runs no processes.
+ * file "shell.log" and echoed. Port forwards are the lines "tcp:LOCAL tcp:REMOTE" of "forwards".
+ * The device runs no code: `am start` records the app's process as a line "PID COMMAND" of
+ * "processes"; one whose options start a debugger agent is a process the debugger launched.
  */
 using System;
 using System.Collections.Generic;
@@ -65,6 +67,8 @@ namespace Mono.AndroidTools
 				}
 				return;
 			}
+			if (words.Count > 1 && words [0] == "am" && words [1] == "start")
+				File.AppendAllText (Local ("processes"), (1000 + Read ("processes").Length) + " " + command + "\n");
 			File.AppendAllText (Path.Combine (Folder, "shell.log"), command + "\n");
 			Console.WriteLine (command);
 		}
@@ -85,14 +89,36 @@ namespace Mono.AndroidTools
 			File.WriteAllLines (Path.Combine (Folder, "packages"), lines.Concat (new[] { name + " 0" }));
 		}
 
+		// A forward of a local port already forwarded replaces it, or fails when it may not.
+		internal void Forward (int localPort, int remotePort, bool replace)
+		{
+			var local = "tcp:" + localPort + " ";
+			var all = Read ("forwards");
+			var others = all.Where (l => !l.StartsWith (local)).ToList ();
+			if (!replace && others.Count < all.Length)
+				throw new IOException ("cannot rebind tcp:" + localPort);
+			File.WriteAllLines (Local ("forwards"), others.Concat (new[] { local + "tcp:" + remotePort }));
+		}
+
+		// The last process started with a debugger agent; waiting gives it up to 5 seconds to start.
+		internal string ProcessLaunchedByDebugger (bool wait)
+		{
+			for (int i = 0; ; i++) {
+				var process = Read ("processes").LastOrDefault (l => l.Contains ("--debugger-agent"));
+				if (process != null || !wait || i == 50)
+					return process == null ? null : process.Split (' ') [0];
+				System.Threading.Thread.Sleep (100);
+			}
+		}
+
 		public AdbForwardPortOperation CreateForwardOperation (int localPort, int remotePort, bool replace)
 		{
-			return new AdbForwardPortOperation (this, localPort, remotePort);
+			return new AdbForwardPortOperation (this, localPort, remotePort, replace);
 		}
 
 		public AdbGetProcessIdOperation GetProcessLaunchedByDebuggerOperation (bool wait)
 		{
-			return new AdbGetProcessIdOperation ();
+			return new AdbGetProcessIdOperation (this, wait);
 		}
 
 		public IAsyncOperation GetForwardsToDeviceOperation ()
@@ -100,11 +126,12 @@ namespace Mono.AndroidTools
 			return new AsyncWrapperOperation (() => Read ("forwards"));
 		}
 
+		// Each listed forward is made again.
 		public AdbShellOperation RecreateForwardsOperation ()
 		{
 			return new AdbShellOperation (() => {
-				foreach (var forward in Read ("forwards"))
-					Shell ("forward " + forward);
+				foreach (var forward in Read ("forwards").Select (l => l.Split (' ')))
+					Forward (int.Parse (forward [0].Substring (4)), int.Parse (forward [1].Substring (4)), true);
 			});
 		}
 	}

@@ -23,6 +23,8 @@ static class Program
 		Runtime.Initialize (Path.Combine (Environment.GetFolderPath (Environment.SpecialFolder.ApplicationData), "pss-host"));
 		Gtk.Application.Init ();
 		Services.ProjectService.RegisterProjectBinding (new PssProjectBinding ());
+		if (args.Length > 0 && args [0] == "debug")
+			return DebugHost.Run (args);
 		if (args.Length == 3 && args [0] == "--ide")
 			return Ide (args [1], args [2]);
 		return Create<IApplication> ("CommandLineApplication").Run (args);
