@@ -158,6 +158,27 @@ sealed class ProjectResolver : IDeviceProvider
 	}
 
 	/// <summary>
+	/// Resolves the startup project in the configuration NAME|PLATFORM through BuildProject; where
+	/// the name or the platform is not given, that of the solution's default configuration stands.
+	/// </summary>
+	internal static CommandResult Resolve (IProgressMonitor monitor,
+	                                       string solution_file_name, string configuration_name, string platform_name, bool no_build,
+	                                       out PssProject retproj, out PssProjectConfiguration retcfg)
+	{
+		string configuration_id = null;
+
+		if (configuration_name != null || platform_name != null) {
+			var file_name = solution_file_name ?? Directory.GetFiles (Environment.CurrentDirectory, "*.sln").SingleOrDefault ();
+			var solution = file_name == null ? null : Services.ProjectService.ReadWorkspaceItem (monitor, file_name) as Solution;
+			var default_id = ((solution == null ? null : solution.DefaultConfigurationId) ?? "") + "|";
+			var parts = default_id.Split ('|');
+			configuration_id = (configuration_name ?? parts [0]) + "|" + (platform_name ?? parts [1]);
+		}
+
+		return BuildProject (monitor, solution_file_name, null, configuration_id, no_build, out retproj, out retcfg);
+	}
+
+	/// <summary>
 	/// Resolves the solution, then the project, then the configuration, and optionally builds. The
 	/// out values start as null and are filled as each step succeeds, so after a failure they may
 	/// be partly set.

@@ -503,7 +503,7 @@ sealed class ProjectUploadCommand: IDeviceProvider
 		{
 			PssProject project;
 			PssProjectConfiguration configuration;
-			var result = ProjectResolver.BuildProject(monitor, SequenceHelper.SingleOrDefault<string>(extra), configurationName, platformName, noBuild, out project, out configuration);
+			var result = ProjectResolver.Resolve(monitor, SequenceHelper.SingleOrDefault<string>(extra), configurationName, platformName, noBuild, out project, out configuration);
 			if (result != CommandResult.Success)
 				return result;
 

@@ -147,5 +147,7 @@ public class CommandLineTests
 		Assert.Equal (CommandResult.OptionError, Run (Vita, ProjectUpload, "a.sln", "b.sln"));
 		Assert.Equal (CommandResult.NotSupported, Run (ProjectUpload, Solution ("Uploaded")));
 		Assert.Equal (CommandResult.UsageError, Run (Vita, ProjectUpload, Solution ("UpLib", "Library")));
+		// The configuration option names a configuration, not a project.
+		Assert.Equal (CommandResult.UsageError, Run (Vita, ProjectUpload, "--1767184100", Solution ("Uploaded")));
 	}
 }
