@@ -21,7 +21,8 @@ static class Program
 	static int Main (string[] args)
 	{
 		Runtime.Initialize (Path.Combine (Environment.GetFolderPath (Environment.SpecialFolder.ApplicationData), "pss-host"));
-		Gtk.Application.Init ();
+		// Gtk# starts where there is a display; the usage needs none.
+		Gtk.Application.InitCheck ("pss", ref args);
 		Services.ProjectService.RegisterProjectBinding (new PssProjectBinding ());
 		if (args.Length > 0 && args [0] == "debug")
 			return DebugHost.Run (args);

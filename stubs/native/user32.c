@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Windows user32.dll calls that run here (built as user32.dll and User32.dll):
+ * Stand-in for the Windows user32.dll calls that run here (built as libuser32.so and libUser32.so):
  * a plain OS with no device notifications of its own; the calls succeed and do nothing else.
  */
 #include <stdint.h>

@@ -21,10 +21,10 @@ public class StartTests
 		{
 			string sdk = Path.Combine(dir.Root, "sdk"), addin = Path.Combine(sdk, "tools/PsmStudio/AddIns/MonoDevelop.Psm"), appfile = addin + "/VitaCOMgui.exe";
 			Directory.CreateDirectory(addin);
-			File.Copy(Vcg.Bin + "/user32.dll", addin + "/user32.dll");
+			File.Copy(Vcg.Bin + "/libuser32.so", addin + "/libuser32.so");
 			// the copy finds Belravel.Psm in the current folder only through LoadDLL
 			File.Copy(Vcg.Bin + "/Belravel.Psm.dll", "Belravel.Psm.dll");
-			File.Copy(Vcg.Bin + "/psm_device64.dll", "psm_device64.dll");
+			File.Copy(Vcg.Bin + "/libpsm_device64.so", "libpsm_device64.so");
 			Environment.SetEnvironmentVariable("BELRAVEL_PSM_SDK", sdk);
 			try
 			{
