@@ -1,9 +1,9 @@
 //
-//	Result codes of the native device library.
+// Result codes of the native device library.
 //
 
 internal enum PsmResult
 {
-	Ok = 0,
-	VersionHost = -2147418099,
+    Ok = 0,
+    VersionHost = -2147418099,
 }

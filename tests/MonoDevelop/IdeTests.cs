@@ -63,7 +63,7 @@ public class IdeTests : IDisposable
 	static void Plug (bool arrived)
 	{
 		var window = (System.Windows.Forms.Form) typeof (PssDeviceManager).GetField ("vitaDevicesWatcher", BindingFlags.NonPublic | BindingFlags.Instance).GetValue (Manager);
-		var name = (@"\\?\USB#VID_054C&PID_04E4&MI_01#piUsbCtrl#$dev" + "\0").ToCharArray ();
+		var name = (@"\\?\USB#VID_1234&PID_5678&MI_01#piUsbCtrl#$dev" + "\0").ToCharArray ();
 		var broadcast = Marshal.AllocHGlobal (28 + 2 * name.Length);
 		try {
 			Marshal.Copy (new byte [28], 0, broadcast, 28);
