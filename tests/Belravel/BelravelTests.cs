@@ -135,6 +135,21 @@ public class BelravelTests
 		}
 	}
 
+	// The IDE add-in's twin of the library: its failures name the device and the status.
+	[Fact]
+	public void PssTwinFailingStatusesRaiseDeviceExceptions()
+	{
+		using (var folder = new DeviceFolder())
+		{
+			string guid = File.ReadAllText(Path.Combine(folder.Add("VitaA", true), "guid"));
+			var connection = Belravel.Pss.PssDevice.ListDevices()[0].Connect();
+			Assert.Contains(guid + ", error 0x80010004", Assert.Throws<Belravel.Pss.PssDeviceException>(() => connection.InstallApp(Path.Combine(folder.Root, "none"), "a")).Message);
+			connection.Disconnect();
+			Assert.Throws<Belravel.Pss.PssDeviceException>(() => connection.Disconnect());
+			Assert.Contains("0x80010004", Assert.Throws<Belravel.Pss.PssDeviceException>(() => Belravel.Pss.PssDevice.CreatePackage(Path.Combine(folder.Root, "p"), Path.Combine(folder.Root, "none"))).Message);
+		}
+	}
+
 	[Fact]
 	public void ClosedConnectionsRefuseUse()
 	{

@@ -107,7 +107,7 @@ namespace Belravel.Pss
 
 			if (result == PssStatus.Ok) return;
 
-			var message = string.Format ("Failed to create device package. Error 0x{0:X8}", result);
+			var message = string.Format ("Failed to create device package. Error 0x{0:X}", result);
 			throw new PssDeviceException (message);
 		}
 
@@ -151,7 +151,7 @@ namespace Belravel.Pss
 			
 			if (result != PssStatus.Ok) 
 			{
-				var message = string.Format ("SetConsoleCallback failed with error Code 0x{0:X8}", result);
+				var message = string.Format ("SetConsoleCallback failed with error Code 0x{0:X}", result);
 				throw new PssDeviceException (message);
 			}
 		}

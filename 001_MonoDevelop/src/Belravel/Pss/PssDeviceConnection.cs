@@ -38,7 +38,7 @@ namespace Belravel.Pss
 			
 			if (result == PssStatus.Ok) return;
 			
-			var message = string.Format ("Unable to disconnect device 0x{0:X8}, error 0x{1:X8}", device.Guid, result);
+			var message = string.Format ("Unable to disconnect device {0}, error 0x{1:X}", device.Guid, result);
 			throw new PssDeviceException (message);
 		}
 
@@ -66,7 +66,7 @@ namespace Belravel.Pss
 			
 			if (result == PssStatus.Ok) return;
 			
-			var message = string.Format ("Unable to install application to device 0x{0:X8}, error 0x{1:X8}", device.Guid, result);
+			var message = string.Format ("Unable to install application to device {0}, error 0x{1:X}", device.Guid, result);
 			throw new PssDeviceException (message);
 		}
 
@@ -88,7 +88,7 @@ namespace Belravel.Pss
 			
 			if (result == PssStatus.Ok) return;
 			
-			var message = string.Format ("Unable to uninstall application from 0x{0:X8}, error 0x{1:X8}", device.Guid, result);
+			var message = string.Format ("Unable to uninstall application from {0}, error 0x{1:X}", device.Guid, result);
 			throw new PssDeviceException (message);
 		}
 
@@ -113,7 +113,7 @@ namespace Belravel.Pss
 			
 			if (result == PssStatus.Ok) return;
 			
-			var message = string.Format ("Unable to launch application on 0x{0:X8}, error 0x{1:X8}", device.Guid, result);
+			var message = string.Format ("Unable to launch application on {0}, error 0x{1:X}", device.Guid, result);
 			throw new PssDeviceException (message);
 		}
 
@@ -135,7 +135,7 @@ namespace Belravel.Pss
 			
 			if (result == PssStatus.Ok) return;
 			
-			var message = string.Format ("Unable to kill running applications on 0x{0:X8}, error 0x{1:X8}", device.Guid, result);
+			var message = string.Format ("Unable to kill running applications on {0}, error 0x{1:X}", device.Guid, result);
 			throw new PssDeviceException (message);
 		}
 
