@@ -30,8 +30,7 @@ sealed class FifthDeviceProvider : IDeviceProvider
 	{
 		if (args.Length != 1) {
 			Console.Error.WriteLine ("This command requires an app name");
-			// No argument gives Error, while two or more give BadCommandLine.
-			return args.Length == 0 ? CommandResult.Error : CommandResult.BadCommandLine;
+			return CommandResult.BadCommandLine;
 		}
 
 		if (!device.CanRemoveNamedApp) {

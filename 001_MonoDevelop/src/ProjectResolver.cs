@@ -90,8 +90,8 @@ sealed class ProjectResolver : IDeviceProvider
 
 				// The leftover list, empty or with one entry, becomes the solution file name; proj
 				// and cfg are usable only when Success comes back.
-				CommandResult retval = BuildProject (monitor, SequenceHelper.SingleOrDefault<string> (extra_args), project_name, configuration_name, build_only, out proj, out cfg);
-				if (retval != CommandResult.Success)
+				CommandResult retval = BuildProject (monitor, SequenceHelper.SingleOrDefault<string> (extra_args), project_name, configuration_name, false, out proj, out cfg);
+				if (retval != CommandResult.Success || build_only)
 					return retval;
 
 				return RunOnDevice (monitor, device, cfg.AppName, cfg.GetPackage (device.RequiredPackageKind), debug);
@@ -126,15 +126,15 @@ sealed class ProjectResolver : IDeviceProvider
 				cur = device.Upload (monitor, app_name, project_package);
 				op_group.AddOperation (cur);
 				cur.WaitForCompleted ();
+
+				var res = KillAllAppsCommand.ReportKillResult (monitor, cur);
+				if (res != CommandResult.Success)
+					return res;
 				
 				// The upload operation is disposed here because cur is reassigned to the run
 				// operation next, and the finally block disposes only the last one.
 				if (cur is IDisposable)
 					((IDisposable)cur).Dispose ();
-
-				var res = KillAllAppsCommand.ReportKillResult (monitor, cur);
-				if (res != CommandResult.Success)
-					return res;
 			}
 
 			monitor.Log.WriteLine ("Running application ...");
@@ -168,8 +168,8 @@ sealed class ProjectResolver : IDeviceProvider
 		string configuration_id = null;
 
 		if (configuration_name != null || platform_name != null) {
-			var file_name = solution_file_name ?? Directory.GetFiles (Environment.CurrentDirectory, "*.sln").SingleOrDefault ();
-			var solution = file_name == null ? null : Services.ProjectService.ReadWorkspaceItem (monitor, file_name) as Solution;
+			var file_names = solution_file_name == null ? Directory.GetFiles (Environment.CurrentDirectory, "*.sln") : new[] { solution_file_name };
+			var solution = file_names.Length != 1 ? null : Services.ProjectService.ReadWorkspaceItem (monitor, file_names [0]) as Solution;
 			var default_id = ((solution == null ? null : solution.DefaultConfigurationId) ?? "") + "|";
 			var parts = default_id.Split ('|');
 			configuration_id = (configuration_name ?? parts [0]) + "|" + (platform_name ?? parts [1]);
@@ -179,21 +179,22 @@ sealed class ProjectResolver : IDeviceProvider
 	}
 
 	/// <summary>
-	/// Resolves the solution, then the project, then the configuration, and optionally builds. The
+	/// Resolves the solution, then the project, then the configuration, and builds unless no_build. The
 	/// out values start as null and are filled as each step succeeds, so after a failure they may
 	/// be partly set.
 	/// </summary>
 	internal static CommandResult BuildProject (IProgressMonitor monitor,
-	                                            string solution_file_name, string project_name, string configuration_name, bool build_only,
+	                                            string solution_file_name, string project_name, string configuration_name, bool no_build,
 	                                            out PssProject retproj, out PssProjectConfiguration retcfg)
 	{
 		retproj = null;
 		retcfg = null;
 
 		if (solution_file_name == null) {
-			// When the working directory holds no .sln file this is null, and the command fails
-			// below.
-			solution_file_name = Directory.GetFiles (Environment.CurrentDirectory, "*.sln").SingleOrDefault ();
+			// When the working directory holds no .sln file or several, this is null, and the
+			// command fails below.
+			var solution_files = Directory.GetFiles (Environment.CurrentDirectory, "*.sln");
+			solution_file_name = solution_files.Length == 1 ? solution_files [0] : null;
 
 			if (solution_file_name == null) {
 				monitor.ReportError ("Missing required 'solution' option and there is not precisely one solution file in the current directory", null);
@@ -255,7 +256,7 @@ sealed class ProjectResolver : IDeviceProvider
 			return CommandResult.UsageError;
 		}
 
-		if (!build_only) {
+		if (!no_build) {
 			monitor.BeginTask ("Building", 0);
 			try {
 				var build_res = retproj.Build (monitor, selector, true);

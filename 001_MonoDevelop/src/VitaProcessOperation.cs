@@ -50,6 +50,7 @@ sealed class VitaProcessOperation : IProcessAsyncOperation
 			return;
 		
 		device.Removed -= HandleDeviceDisconnected;
+		PssDevice.SetConsoleCallback (null);
 	}
 	
 	void OnCompleted () 
@@ -60,16 +61,17 @@ sealed class VitaProcessOperation : IProcessAsyncOperation
 			if (completed)
 				return;
 			IsCompleted = true;
+			Success = true;
 		}
-		
-		waitEvent.Set ();
 		
 		device.Removed -= HandleDeviceDisconnected;
 		
 		Thread.Sleep (200);
 		
-		//stop the log
+		//stop the log before the waiter goes on and disposes the console
 		PssDevice.SetConsoleCallback (null);
+		
+		waitEvent.Set ();
 		
 		handler = completeCallback;
 		if (handler != null)

@@ -2,6 +2,8 @@
 // stand-ins: the simulator (runppu under PSS_SDK), an Android device and a Vita kept in folders.
 using System;
 using System.IO;
+using System.Reflection;
+using System.Threading;
 using Xunit;
 using static PssTestHost;
 
@@ -50,6 +52,15 @@ public class CommandLineTests
 		Assert.Contains ("android-phone1", output);
 	}
 
+	// Ctrl+C as Mono hands it to Console.CancelKeyPress; true when the process keeps running.
+	static bool CtrlC ()
+	{
+		var handlers = (ConsoleCancelEventHandler) typeof (Console).GetField ("cancel_event", BindingFlags.NonPublic | BindingFlags.Static).GetValue (null);
+		var args = (ConsoleCancelEventArgs) Activator.CreateInstance (typeof (ConsoleCancelEventArgs), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { ConsoleSpecialKey.ControlC }, null);
+		handlers (null, args);
+		return args.Cancel;
+	}
+
 	[Fact]
 	public void RunBuildsAndLaunchesOnTheSimulator ()
 	{
@@ -69,15 +80,39 @@ public class CommandLineTests
 		Assert.Equal (CommandResult.UsageError, Run ("run", "-c", "Release", sln));
 		Assert.Equal (CommandResult.UsageError, Run ("run", Solution ("Lib", "Library")));
 		Assert.Equal (CommandResult.BuildError, Run ("run", Solution ("NoSource", source: false)));
-		Assert.Equal (CommandResult.Success, Run ("run", "-b", Solution ("NoBuild", source: false)));
+		Assert.Equal (CommandResult.BuildError, Run ("run", "-b", Solution ("BuildOnly", source: false)));
+		string output;
+		Assert.Equal (0, Run (out output, "run", "-b", Solution ("BuildOnly")));
+		Assert.Contains ("Building", output);
+		Assert.DoesNotContain ("runppu", output);
 
 		var cwd = Environment.CurrentDirectory;
 		Environment.CurrentDirectory = Directory.CreateDirectory (At ("empty")).FullName;
 		try {
 			Assert.Equal (CommandResult.InternalError, Run ("run"));
+			File.WriteAllText ("a.sln", "");
+			File.WriteAllText ("b.sln", "");
+			Assert.Equal (CommandResult.InternalError, Run ("run"));
 		} finally {
 			Environment.CurrentDirectory = cwd;
 		}
+	}
+
+	[Fact]
+	public void RunOnVitaUploadsLaunchesAndRunsUntilCtrlCKillsTheApp ()
+	{
+		string output = null, sln = Solution ("Tracked");
+		var result = CommandResult.UnknownError;
+		var run = new Thread (() => result = (CommandResult) Run (out output, Vita, "run", sln));
+		run.Start ();
+		for (int i = 0; i < 100 && !(File.Exists (At ("vita/vita1/running")) && File.ReadAllText (At ("vita/vita1/running")).StartsWith ("Tracked")); i++)
+			Thread.Sleep (100);
+		Assert.True (run.IsAlive);
+		Assert.True (CtrlC ());
+		Assert.True (run.Join (10000));
+		Assert.Equal (CommandResult.Success, result);
+		Assert.Contains ("Tracked killed", output);
+		Assert.False (File.Exists (At ("vita/vita1/running")));
 	}
 
 	[Fact]
@@ -104,7 +139,7 @@ public class CommandLineTests
 		Assert.Equal (CommandResult.Success, Run (Vita, "app-remove", "Gone"));
 		Assert.False (File.Exists (At ("vita/vita1/apps/Gone")));
 
-		Assert.Equal (CommandResult.Error, Run (Vita, "app-remove"));
+		Assert.Equal (CommandResult.BadCommandLine, Run (Vita, "app-remove"));
 		Assert.Equal (CommandResult.BadCommandLine, Run (Vita, "app-remove", "a", "b"));
 		Assert.Equal (CommandResult.CommandNotSupported, Run ("app-remove", "Gone"));
 	}

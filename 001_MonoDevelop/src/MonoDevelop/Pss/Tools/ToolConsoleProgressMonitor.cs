@@ -20,9 +20,9 @@ namespace MonoDevelop.Pss.Tools {
 					aborting = true;
 					Console.Error.WriteLine("^C");
 					Cancel();
-					// Leaving e.Cancel false lets the process end after Cancel() runs; the
-					// aborting flag stops repeat prints and cancels.
-					e.Cancel = false;
+					// Setting e.Cancel keeps the process running while the cancellation ends the
+					// tool; the aborting flag stops repeat prints and cancels, so a second Ctrl+C ends it.
+					e.Cancel = true;
 				}
 			};
 		}
