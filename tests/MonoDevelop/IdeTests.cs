@@ -210,17 +210,29 @@ public class IdeTests : IDisposable
 	public void PluggingRefreshesTheVitasAndARepluggedVitaIsTheDefaultAgain ()
 	{
 		Manager.SetDefaultDevice (Device (Vita));
-		Directory.Move (At ("vita/vita1"), At ("vita1"));
+		Pump ();
+		string told = null;
+		EventHandler<DefaultDeviceChangedEventArgs> changed = (sender, e) => told = e.Device.Id;
+		Manager.DefaultDeviceChanged += changed;
 		try {
-			Plug (false);
+			Directory.Move (At ("vita/vita1"), At ("vita1"));
+			try {
+				Plug (false);
+			} finally {
+				Directory.Move (At ("vita1"), At ("vita/vita1"));
+			}
+			Pump ();
+			Assert.DoesNotContain (Vita, Manager.AvailableDevices.Select (d => d.Id));
+			Assert.Equal ("default", Manager.DefaultDevice.Id);
+			Assert.Equal ("default", told);
+			Plug (true);
+			Pump ();
+			Assert.Contains (Vita, Manager.AvailableDevices.Select (d => d.Id));
+			Assert.Equal (Vita, Manager.DefaultDevice.Id);
+			Assert.Equal (Vita, told);
 		} finally {
-			Directory.Move (At ("vita1"), At ("vita/vita1"));
+			Manager.DefaultDeviceChanged -= changed;
 		}
-		Assert.DoesNotContain (Vita, Manager.AvailableDevices.Select (d => d.Id));
-		Assert.Equal ("default", Manager.DefaultDevice.Id);
-		Plug (true);
-		Assert.Contains (Vita, Manager.AvailableDevices.Select (d => d.Id));
-		Assert.Equal (Vita, Manager.DefaultDevice.Id);
 	}
 
 	// Gtk# is reached as the host loads it (see PssTestHost): by name.

@@ -135,6 +135,7 @@ namespace MonoDevelop.Pss.Devices
 				removalDevice.OnRemoved ();
 			}
 
+			var previousDefaultDevice = defaultDevice;
 			if (op == DeviceRefreshOperation.Remove && vdevs.Length == 0) {
 				lastVitaRemovedDevice = defaultDevice as PssVitaDevice;
 			} else if (op == DeviceRefreshOperation.Add && vdevs.Length > 0 && lastVitaRemovedDevice != null) {
@@ -144,6 +145,8 @@ namespace MonoDevelop.Pss.Devices
 			}
 
 			SetAvailableDevices (allDevices);
+			if (defaultDevice != previousDefaultDevice)
+				SetDefaultDeviceInternal (defaultDevice);
 		}
 
 		public IList<PssDevice> AvailableDevices {
