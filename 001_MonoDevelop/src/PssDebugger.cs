@@ -150,6 +150,7 @@ sealed partial class AndroidDebuggerSession: SoftDebuggerSession
 sealed class DeviceNotificationWindow: WinForms.Form
 {
 	IntPtr notificationPointer;
+	System.Collections.Generic.List<IntPtr> earlierNotificationPointers = new System.Collections.Generic.List<IntPtr>();
 	EventHandler<DeviceEventArgs> deviceChanged;
 
 	[System.Runtime.InteropServices.DllImport("User32.dll", EntryPoint = "RegisterDeviceNotificationW", SetLastError = true)]
@@ -175,6 +176,8 @@ sealed class DeviceNotificationWindow: WinForms.Form
 			{
 				var gDBdi = new DeviceInterfaceBroadcast(guid);
 				IntPtr pGdbdi = new System.IntPtr(&gDBdi);
+				if (notificationPointer != IntPtr.Zero)
+					earlierNotificationPointers.Add(notificationPointer);
 				this.notificationPointer = RegisterDeviceNotification(this.Handle, pGdbdi, DeviceNotificationFlags.WindowHandle);
 				if (notificationPointer == IntPtr.Zero)
 					throw System.Runtime.InteropServices.Marshal.GetExceptionForHR(System.Runtime.InteropServices.Marshal.GetHRForLastWin32Error());
@@ -210,6 +213,9 @@ sealed class DeviceNotificationWindow: WinForms.Form
 
 	protected override void Dispose(bool disposing)
 	{
+		foreach (var pointer in earlierNotificationPointers)
+			UnregisterDeviceNotification(pointer);
+		earlierNotificationPointers.Clear();
 		if (notificationPointer != IntPtr.Zero)
 		{
 			UnregisterDeviceNotification(notificationPointer);

@@ -64,8 +64,10 @@ sealed partial class PssDebuggerStartArgs : SoftDebuggerStartArgs, ISoftDebugger
 			return;
 
 		connectState.Connection = TryConnect (t, devId);
-		if (t.IsCancellationRequested)
+		if (t.IsCancellationRequested) {
+			connectState.OnCancelled ();
 			return;
+		}
 			
 		t.Register (connectState.OnCancelled);
 		
@@ -85,16 +87,18 @@ sealed partial class PssDebuggerStartArgs : SoftDebuggerStartArgs, ISoftDebugger
 		ManagementClass wmiGatherer = new ManagementClass("Win32_DiskDrive");
 		string regID = GetDeviceIdByName (name);
 		
+		using (wmiGatherer)
 		while (true) {
-			foreach(ManagementBaseObject obj in wmiGatherer.GetInstances()) {
+			using (var instances = wmiGatherer.GetInstances())
+			foreach(ManagementBaseObject obj in instances) using (obj) {
 				if((obj.GetPropertyValue("PNPDeviceID") as string).IndexOf(regID, StringComparison.OrdinalIgnoreCase) == -1)
 					continue;
  
-				var type = obj.GetPropertyValue("InterfaceType").ToString();
+				var type = obj.GetPropertyValue("InterfaceType") as string;
 				if(type == null || !type.Contains("USB"))
 					continue;
 				
-				var devId = obj.GetPropertyValue("SerialNumber").ToString();
+				var devId = obj.GetPropertyValue("SerialNumber") as string;
 				if (!string.IsNullOrEmpty (devId))
 					return devId;
 			}

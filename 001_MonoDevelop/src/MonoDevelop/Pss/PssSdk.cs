@@ -82,11 +82,12 @@ namespace MonoDevelop.Pss {
 
 			try
 			{
-				var vExecPath = new StreamReader(location.Combine("target", "launcher_param.h"), Encoding.GetEncoding(0));
-				// The trimmed file must be a base-10 integer such as "3"; otherwise the exception
-				// is caught and the default stays.
-				androidLauncherVersion = Convert.ToInt32(vExecPath.ReadToEnd().Trim(), 10);
-				vExecPath.Close();
+				using(var vExecPath = new StreamReader(location.Combine("target", "launcher_param.h"), Encoding.GetEncoding(0)))
+				{
+					// The trimmed file must be a base-10 integer such as "3"; otherwise the exception
+					// is caught and the default stays.
+					androidLauncherVersion = Convert.ToInt32(vExecPath.ReadToEnd().Trim(), 10);
+				}
 			}
 			catch
 			{

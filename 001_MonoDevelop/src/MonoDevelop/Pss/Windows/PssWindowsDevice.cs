@@ -40,7 +40,7 @@ namespace MonoDevelop.Pss.Windows {
 			{
 				System.Diagnostics.ProcessStartInfo newInfo = new System.Diagnostics.ProcessStartInfo(program, arguments);
 				newInfo.WorkingDirectory = package;
-				System.Diagnostics.Process.Start(newInfo);
+				System.Diagnostics.Process.Start(newInfo)?.Dispose();
 				return NullProcessAsyncOperation.Success;
 			}
 			else if(console != null)
