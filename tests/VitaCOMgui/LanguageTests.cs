@@ -33,6 +33,13 @@ public class LanguageTests
 			main.ChangeLanguage("vclang_fr.xml");
 			using (LanguageSelectForm form = new LanguageSelectForm(main))
 				Assert.Equal("Choisir la langue", form.Text);
+			// the current language's file is gone: its author still shows
+			File.Delete("vclang_fr.xml");
+			using (LanguageSelectForm form = new LanguageSelectForm(main))
+			{
+				Vcg.Dialogs(form.Show);
+				Assert.Equal("Author fr", Vcg.Get<Label>(form, "authorLabel").Text);
+			}
 		}
 	}
 

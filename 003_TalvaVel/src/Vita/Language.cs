@@ -74,8 +74,8 @@ namespace TalvaVel.Vita
                                         {
                                             int[] v = 
                                             {
-                                                Convert.ToInt32(reader.Value.Substring(0, reader.Value.IndexOf('.'))),
-                                                Convert.ToInt32(reader.Value.Substring(2))
+                                                Convert.ToInt32(reader.Value.Split('.')[0]),
+                                                Convert.ToInt32(reader.Value.Split('.')[1])
                                             };
 
                                             // if language is incompatible

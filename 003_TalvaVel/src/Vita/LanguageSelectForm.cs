@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Globalization;
+using System.Linq;
 using System.Windows.Forms;
 using System.Collections.Generic;
 
@@ -145,7 +146,7 @@ namespace TalvaVel.Vita
             // select and show author for current language
             if (mainform.CurrentLanguage != null)
             {
-                languageList.SelectedNode = languageList.Nodes.Find(mainform.CurrentLanguage.Info.Code, false)[0];
+                languageList.SelectedNode = languageList.Nodes.Find(mainform.CurrentLanguage.Info.Code, false).FirstOrDefault();
                 SetAuthor(mainform.CurrentLanguage);
             }
             // show author for English

@@ -38,7 +38,7 @@ namespace TalvaVel.Vita
 							{
 								if (text == "FontSize")
 								{
-									this.FontSize = Convert.ToDouble(xmlTextReader.Value);
+									this.FontSize = Convert.ToDouble(xmlTextReader.Value, System.Globalization.CultureInfo.InvariantCulture);
 								}
 								else
 								{

@@ -28,8 +28,8 @@ namespace TalvaVel.Vita
 
 				int[] ver = new[]
 				{
-					Convert.ToInt32(latest_version.Substring(0, latest_version.IndexOf('.'))),
-					Convert.ToInt32(latest_version.Substring(2)),
+					Convert.ToInt32(latest_version.Split('.')[0]),
+					Convert.ToInt32(latest_version.Split('.')[1]),
 				};
 
 				if (ver[0] > APP_VERSION.Major || (ver[0] >= APP_VERSION.Major && ver[1] > APP_VERSION.Minor))
