@@ -64,7 +64,7 @@ namespace Belravel.Psm
                         
                         string layoutstring = buf.ToString().Substring(0, length);
 
-                        throw new PsmDeviceException(string.Format("BelravelPsm Install {0} call failed, error code {1}", this.parent.Guid, retVal));
+                        throw new PsmDeviceException(string.Format("BelravelPsm Install {0} call failed, error code {1}: {2}", this.parent.Guid, retVal, layoutstring));
                 case PsmResult.Ok:
                     return;
                 default:
