@@ -168,14 +168,23 @@ sealed class ProjectResolver : IDeviceProvider
 		string configuration_id = null;
 
 		if (configuration_name != null || platform_name != null) {
-			var file_names = solution_file_name == null ? Directory.GetFiles (Environment.CurrentDirectory, "*.sln") : new[] { solution_file_name };
-			var solution = file_names.Length != 1 ? null : Services.ProjectService.ReadWorkspaceItem (monitor, file_names [0]) as Solution;
+			var file_name = solution_file_name ?? OnlySolutionFile ();
+			var solution = file_name == null ? null : Services.ProjectService.ReadWorkspaceItem (monitor, file_name) as Solution;
 			var default_id = ((solution == null ? null : solution.DefaultConfigurationId) ?? "") + "|";
 			var parts = default_id.Split ('|');
 			configuration_id = (configuration_name ?? parts [0]) + "|" + (platform_name ?? parts [1]);
 		}
 
 		return BuildProject (monitor, solution_file_name, null, configuration_id, no_build, out retproj, out retcfg);
+	}
+
+	/// <summary>
+	/// The only solution file in the current directory; null when there is none or several.
+	/// </summary>
+	static string OnlySolutionFile ()
+	{
+		var solution_files = Directory.GetFiles (Environment.CurrentDirectory, "*.sln");
+		return solution_files.Length == 1 ? solution_files [0] : null;
 	}
 
 	/// <summary>
@@ -193,8 +202,7 @@ sealed class ProjectResolver : IDeviceProvider
 		if (solution_file_name == null) {
 			// When the working directory holds no .sln file or several, this is null, and the
 			// command fails below.
-			var solution_files = Directory.GetFiles (Environment.CurrentDirectory, "*.sln");
-			solution_file_name = solution_files.Length == 1 ? solution_files [0] : null;
+			solution_file_name = OnlySolutionFile ();
 
 			if (solution_file_name == null) {
 				monitor.ReportError ("Missing required 'solution' option and there is not precisely one solution file in the current directory", null);
