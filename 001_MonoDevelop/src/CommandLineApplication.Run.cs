@@ -42,7 +42,7 @@ sealed partial class CommandLineApplication
 			Console.WriteLine ();
 			Console.WriteLine ("Commands:");
 			foreach (var c in commands) {
-				Console.WriteLine ("{0}: {1}", c.CommandName, c.GetProviderName ());
+				Console.WriteLine ("{0}: {1}", c.CommandName, c.GetDescription ());
 				c.PrintUsage ();
 				Console.WriteLine ();
 			}
@@ -61,6 +61,6 @@ sealed partial class CommandLineApplication
 			}
 		}
 
-		return (int) command.GetDeviceInfo (device, arguments.Skip (start + 1).ToArray ());
+		return (int) command.Run (device, arguments.Skip (start + 1).ToArray ());
 	}
 }

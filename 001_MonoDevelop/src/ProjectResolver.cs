@@ -1,6 +1,6 @@
 /*
  * Implements the "run" command, which resolves a PSM project from a solution, builds it, and then
- * uploads and launches its package on a device. GetDeviceInfo parses the options into instance
+ * uploads and launches its package on a device. Run parses the options into instance
  * fields. It passes at most one leftover argument to BuildProject as the solution path. It then
  * gives the chosen configuration's app name, and the package for the device's required kind, to
  * RunOnDevice. Both static helpers are internal, and the "debugger" command reuses RunOnDevice, so
@@ -21,7 +21,7 @@ using MonoDevelop.Pss.Devices;
 using MonoDevelop.Pss.Tools;
 using MonoDevelop.Projects;
 
-sealed class ProjectResolver : IDeviceProvider
+sealed class ProjectResolver : ICommand
 {
 	OptionSet options;
 
@@ -49,7 +49,7 @@ sealed class ProjectResolver : IDeviceProvider
 		get { return "run"; }
 	}
 
-	public string GetProviderName ()
+	public string GetDescription ()
 	{
 		return "Run the PSM app on the PSP";
 	}
@@ -63,7 +63,7 @@ sealed class ProjectResolver : IDeviceProvider
 		options.WriteOptionDescriptions (Console.Out);
 	}
 
-	public CommandResult GetDeviceInfo (PssDevice device, string[] args)
+	public CommandResult Run (PssDevice device, string[] args)
 	{
 		List<string> extra_args;
 
@@ -127,7 +127,7 @@ sealed class ProjectResolver : IDeviceProvider
 				op_group.AddOperation (cur);
 				cur.WaitForCompleted ();
 
-				var res = KillAllAppsCommand.ReportKillResult (monitor, cur);
+				var res = KillAllAppsCommand.ReportResult (monitor, cur);
 				if (res != CommandResult.Success)
 					return res;
 				

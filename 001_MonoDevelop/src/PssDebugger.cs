@@ -312,7 +312,7 @@ static class ConfigStrings
 	public static readonly string SecondaryLabel = StringDecryptor.DecodeString(1767184387);
 }
 
-sealed class PackageUploadCommand: IDeviceProvider
+sealed class PackageUploadCommand: ICommand
 {
 	Mono.Options.OptionSet adbOptions;
 	bool silent;
@@ -329,7 +329,7 @@ sealed class PackageUploadCommand: IDeviceProvider
 		get { return StringDecryptor.DecodeString(1767181687); }
 	}
 
-	public string GetProviderName()
+	public string GetDescription()
 	{
 		return StringDecryptor.DecodeString(1767181670);
 	}
@@ -341,7 +341,7 @@ sealed class PackageUploadCommand: IDeviceProvider
 		adbOptions.WriteOptionDescriptions (Console.Out);
 	}
 
-	public CommandResult GetDeviceInfo(PssDevice device, string[] args)
+	public CommandResult Run(PssDevice device, string[] args)
 	{
 		List<string> extra;
 		try
@@ -379,7 +379,7 @@ sealed class PackageUploadCommand: IDeviceProvider
 					monitorAggregate.Dispose();
 			}
 			
-			return KillAllAppsCommand.ReportKillResult(monitor, operation);
+			return KillAllAppsCommand.ReportResult(monitor, operation);
 		}
 		catch (Exception e)
 		{
@@ -441,7 +441,7 @@ sealed class PackageUploadCommand: IDeviceProvider
 	}
 }
 
-sealed class ProjectUploadCommand: IDeviceProvider
+sealed class ProjectUploadCommand: ICommand
 {
 	Mono.Options.OptionSet options;
 	string configurationName;
@@ -464,7 +464,7 @@ sealed class ProjectUploadCommand: IDeviceProvider
 		get { return StringDecryptor.DecodeString(1767181866); }
 	}
 
-	public string GetProviderName()
+	public string GetDescription()
 	{
 		return StringDecryptor.DecodeString(1767181825);
 	}
@@ -478,7 +478,7 @@ sealed class ProjectUploadCommand: IDeviceProvider
 		options.WriteOptionDescriptions (Console.Out);
 	}
 
-	public CommandResult GetDeviceInfo(PssDevice device, string[] args)
+	public CommandResult Run(PssDevice device, string[] args)
 	{
 		List<string> extra;
 		try
@@ -523,7 +523,7 @@ sealed class ProjectUploadCommand: IDeviceProvider
 					monitorAggregate.Dispose();
 			}
 
-			return KillAllAppsCommand.ReportKillResult(monitor, operation);
+			return KillAllAppsCommand.ReportResult(monitor, operation);
 		}
 		catch (Exception e)
 		{

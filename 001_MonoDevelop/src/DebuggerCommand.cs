@@ -13,14 +13,14 @@ using MonoDevelop.Core;
 using MonoDevelop.Pss.Devices;
 using MonoDevelop.Pss.Tools;
 
-sealed class FourthDeviceProvider : IDeviceProvider
+sealed class DebuggerCommand : ICommand
 {
 	OptionSet options;
 
 	bool debug;
 	bool quiet;
 
-	public FourthDeviceProvider ()
+	public DebuggerCommand ()
 	{
 		options = new OptionSet ()
 			.Add ("d|debug", (v) => debug = true)
@@ -31,7 +31,7 @@ sealed class FourthDeviceProvider : IDeviceProvider
 		get { return "debugger"; }
 	}
 
-	public string GetProviderName ()
+	public string GetDescription ()
 	{
 		return "Run the PSM app in the debugger on a PSP";
 	}
@@ -43,7 +43,7 @@ sealed class FourthDeviceProvider : IDeviceProvider
 		options.WriteOptionDescriptions (Console.Out);
 	}
 
-	public CommandResult GetDeviceInfo (PssDevice device, string[] args)
+	public CommandResult Run (PssDevice device, string[] args)
 	{
 		List<string> extra_args;
 

@@ -10,13 +10,13 @@ using MonoDevelop.Core.ProgressMonitoring;
 using MonoDevelop.Pss.Devices;
 using MonoDevelop.Pss.Tools;
 
-sealed class FifthDeviceProvider : IDeviceProvider
+sealed class AppRemoveCommand : ICommand
 {
 	public string CommandName {
 		get { return "app-remove"; }
 	}
 
-	public string GetProviderName ()
+	public string GetDescription ()
 	{
 		return "Remove an app installed on the device";
 	}
@@ -26,7 +26,7 @@ sealed class FifthDeviceProvider : IDeviceProvider
 		Console.WriteLine ("  pss app-remove APPNAME");
 	}
 
-	public CommandResult GetDeviceInfo (PssDevice device, string[] args)
+	public CommandResult Run (PssDevice device, string[] args)
 	{
 		if (args.Length != 1) {
 			Console.Error.WriteLine ("This command requires an app name");
@@ -48,7 +48,7 @@ sealed class FifthDeviceProvider : IDeviceProvider
 			using (new AggregatedOperationMonitor (monitor, op))
 				op.WaitForCompleted ();
 
-			return KillAllAppsCommand.ReportKillResult (monitor, op);
+			return KillAllAppsCommand.ReportResult (monitor, op);
 		}
 	}
 }

@@ -6,7 +6,7 @@ using MonoDevelop.Pss.Tools;
 using Mono.AndroidTools.AdbOperations;
 using MonoDevelop.Pss.Devices;
 
-sealed class KillAllAppsCommand : IDeviceProvider
+sealed class KillAllAppsCommand : ICommand
 {
 	public KillAllAppsCommand ()
 	{
@@ -16,7 +16,7 @@ sealed class KillAllAppsCommand : IDeviceProvider
 		get { return StringDecryptor.DecodeString (1767185286); }
 	}
 
-	public string GetProviderName ()
+	public string GetDescription ()
 	{
 		return StringDecryptor.DecodeString (1767185286);
 	}
@@ -26,7 +26,7 @@ sealed class KillAllAppsCommand : IDeviceProvider
 		Console.WriteLine (StringDecryptor.DecodeString (1767183479));
 	}
 
-	public CommandResult GetDeviceInfo (PssDevice device, string [] arguments)
+	public CommandResult Run (PssDevice device, string [] arguments)
 	{
 		if (arguments.Length != 0) {
 			Console.Error.WriteLine ("This command does not accept any arguments.");
@@ -42,11 +42,11 @@ sealed class KillAllAppsCommand : IDeviceProvider
 			var op = device.KillAllPssApps ();
 			using (new AggregatedOperationMonitor (monitor, op))
 				op.WaitForCompleted ();
-			return ReportKillResult (monitor, op);
+			return ReportResult (monitor, op);
 		}
 	}
 
-	internal static CommandResult ReportKillResult (IProgressMonitor monitor, IAsyncOperation op)
+	internal static CommandResult ReportResult (IProgressMonitor monitor, IAsyncOperation op)
 	{
 		if (!op.Success) {
 			var wrapper = op as AsyncWrapperOperation;
