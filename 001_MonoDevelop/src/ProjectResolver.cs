@@ -90,7 +90,7 @@ sealed class ProjectResolver : ICommand
 
 				// The leftover list, empty or with one entry, becomes the solution file name; proj
 				// and cfg are usable only when Success comes back.
-				CommandResult retval = BuildProject (monitor, SequenceHelper.SingleOrDefault<string> (extra_args), project_name, configuration_name, false, out proj, out cfg);
+				CommandResult retval = BuildProject (monitor, extra_args.SingleOrDefault (), project_name, configuration_name, false, out proj, out cfg);
 				if (retval != CommandResult.Success || build_only)
 					return retval;
 

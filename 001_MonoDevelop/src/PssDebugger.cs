@@ -509,7 +509,7 @@ sealed class ProjectUploadCommand: ICommand
 		{
 			PssProject project;
 			PssProjectConfiguration configuration;
-			var result = ProjectResolver.Resolve(monitor, SequenceHelper.SingleOrDefault<string>(extra), configurationName, platformName, noBuild, out project, out configuration);
+			var result = ProjectResolver.Resolve(monitor, extra.SingleOrDefault(), configurationName, platformName, noBuild, out project, out configuration);
 			if (result != CommandResult.Success)
 				return result;
 
