@@ -67,18 +67,18 @@ sealed partial class AndroidDebuggerSession: SoftDebuggerSession
 		if (androidLastDeviceExists == false)
 			PssSdk.DeviceManager.SetLastForwardedAndroidDevice(null);
 		
-		int currentTarget = 0;
+		int currentStep = 0;
 		operations = new AdbOperations.ChainedAsyncOperationSequence(
 			new AdbOperations.ChainedAsyncOperation<AdbOperations.AdbForwardPortOperation>()
 			{
-				Skip = () => currentTarget == 0 && androidLastDeviceExists ? "The port forward target has already been set" : null,
+				Skip = () => currentStep == 0 && androidLastDeviceExists ? "The port forward target has already been set" : null,
 				Create = () => device.CreateForwardOperation(args.DebugPort, 10000, true),
 				Completed = op => HandleOperationCompleted(op),
 			},
 		
 			new AdbOperations.ChainedAsyncOperation<AdbOperations.AdbGetProcessIdOperation>()
 			{
-				Create = () => { currentTarget = 1; return device.GetProcessLaunchedByDebuggerOperation(true); },
+				Create = () => { currentStep = 1; return device.GetProcessLaunchedByDebuggerOperation(true); },
 				Completed = op =>
 				{
 					if (op.ProcessId == null) {
@@ -89,13 +89,13 @@ sealed partial class AndroidDebuggerSession: SoftDebuggerSession
 
 			new AdbOperations.ChainedAsyncOperation()
 			{
-				Create = () => { currentTarget = 2; return device.GetForwardsToDeviceOperation(); },
+				Create = () => { currentStep = 2; return device.GetForwardsToDeviceOperation(); },
 				Skip = () => {
-					if (currentTarget == 2) {
+					if (currentStep == 2) {
 						if (!PssSdk.DeviceManager.Forwards.Success.HasValue)
 							return "The operation failed";
 					}
-					else if (currentTarget == 3 && androidLastDeviceExists == true)
+					else if (currentStep == 3 && androidLastDeviceExists == true)
 						return "The port forward already exists";
 					return null;
 				},
@@ -104,7 +104,7 @@ sealed partial class AndroidDebuggerSession: SoftDebuggerSession
 
 			new AdbOperations.ChainedAsyncOperation<AdbOperations.AdbShellOperation>()
 			{
-				Create = () => { currentTarget = 3; return device.RecreateForwardsOperation(); },
+				Create = () => { currentStep = 3; return device.RecreateForwardsOperation(); },
 				Completed = op => HandleOperationCompleted(op)
 			}
 		);
@@ -150,7 +150,7 @@ sealed partial class AndroidDebuggerSession: SoftDebuggerSession
 sealed class DeviceNotificationWindow: WinForms.Form
 {
 	IntPtr notificationPointer;
-	System.Collections.Generic.List<IntPtr> earlierNotificationPointers = new System.Collections.Generic.List<IntPtr>();
+	List<IntPtr> earlierNotificationPointers = new List<IntPtr>();
 	EventHandler<DeviceEventArgs> deviceChanged;
 
 	[System.Runtime.InteropServices.DllImport("User32.dll", EntryPoint = "RegisterDeviceNotificationW", SetLastError = true)]
@@ -174,11 +174,11 @@ sealed class DeviceNotificationWindow: WinForms.Form
 		{
 			foreach (var guid in guids)
 			{
-				var gDBdi = new DeviceInterfaceBroadcast(guid);
-				IntPtr pGdbdi = new System.IntPtr(&gDBdi);
+				var broadcast = new DeviceInterfaceBroadcast(guid);
+				IntPtr pBroadcast = new System.IntPtr(&broadcast);
 				if (notificationPointer != IntPtr.Zero)
 					earlierNotificationPointers.Add(notificationPointer);
-				this.notificationPointer = RegisterDeviceNotification(this.Handle, pGdbdi, DeviceNotificationFlags.WindowHandle);
+				this.notificationPointer = RegisterDeviceNotification(this.Handle, pBroadcast, DeviceNotificationFlags.WindowHandle);
 				if (notificationPointer == IntPtr.Zero)
 					throw System.Runtime.InteropServices.Marshal.GetExceptionForHR(System.Runtime.InteropServices.Marshal.GetHRForLastWin32Error());
 			}
@@ -314,12 +314,12 @@ static class ConfigStrings
 
 sealed class PackageUploadCommand: ICommand
 {
-	Mono.Options.OptionSet adbOptions;
+	Mono.Options.OptionSet options;
 	bool silent;
 
 	public PackageUploadCommand()
 	{
-		adbOptions = new Mono.Options.OptionSet () {
+		options = new Mono.Options.OptionSet () {
 			{ StringDecryptor.DecodeString(1767183802), StringDecryptor.DecodeString(1767183786), v => silent = true },
 		};
 	}
@@ -338,7 +338,7 @@ sealed class PackageUploadCommand: ICommand
 	{
 		Console.WriteLine (StringDecryptor.DecodeString(1767181622));
 		Console.WriteLine (StringDecryptor.DecodeString(1767183873));
-		adbOptions.WriteOptionDescriptions (Console.Out);
+		options.WriteOptionDescriptions (Console.Out);
 	}
 
 	public CommandResult Run(PssDevice device, string[] args)
@@ -346,7 +346,7 @@ sealed class PackageUploadCommand: ICommand
 		List<string> extra;
 		try
 		{
-			extra = adbOptions.Parse (args);
+			extra = options.Parse (args);
 		}
 		catch (Mono.Options.OptionException e)
 		{
@@ -675,18 +675,18 @@ sealed partial class DeviceExecutionModeSet: IExecutionModeSet
 
 sealed class DeviceExecutionMode: IExecutionMode
 {
-	readonly DeviceExecutionHandler eh;
+	readonly DeviceExecutionHandler handler;
 
 	public DeviceExecutionMode(PssDevice device)
 	{
-		this.eh = new DeviceExecutionHandler(device);
+		this.handler = new DeviceExecutionHandler(device);
 	}
 
 	public string Name
 	{
 		get
 		{
-			return this.eh.GetDevice().Name;
+			return this.handler.GetDevice().Name;
 		}
 	}
 
@@ -694,7 +694,7 @@ sealed class DeviceExecutionMode: IExecutionMode
 	{
 		get
 		{
-			return this.eh;
+			return this.handler;
 		}
 	}
 

@@ -113,11 +113,11 @@ namespace MonoDevelop.Pss {
 			}
 			var result = ParentSolution.GetAllProjects().OfType<PssProject>().Select(project =>
 			 {
-				 foreach(ProjectConfigurationInfo lToLook in ParentSolution.GetConfigurations())
+				 foreach(ProjectConfigurationInfo configurationInfo in ParentSolution.GetConfigurations())
 				 {
-					 if(lToLook.Selector.Equals(configSel))
+					 if(configurationInfo.Selector.Equals(configSel))
 					 {
-						 return project.GetConfiguration(lToLook.Configuration).AdditionalCommandLineArguments;
+						 return project.GetConfiguration(configurationInfo.Configuration).AdditionalCommandLineArguments;
 					 }
 				 }
 				 return null;
@@ -232,8 +232,8 @@ namespace MonoDevelop.Pss {
 		protected override void DoExecute(IProgressMonitor monitor, MonoDevelop.Projects.ExecutionContext context, ConfigurationSelector configuration)
 		{
 			PssProjectConfiguration config = GetConfiguration(configuration);
-			DeviceExecutionHandler conf = (context.ExecutionHandler as DeviceExecutionHandler);
-			PssDevice device = conf != null?conf.GetDevice():PssSdk.DeviceManager.DefaultDevice;
+			DeviceExecutionHandler executionHandler = (context.ExecutionHandler as DeviceExecutionHandler);
+			PssDevice device = executionHandler != null?executionHandler.GetDevice():PssSdk.DeviceManager.DefaultDevice;
 			// An offline device blocks on a cancel-only alert. The alert's token is cancelled when
 			// the default device changes, so connecting a device closes it. The handler is removed
 			// in finally so it cannot fire later.
@@ -297,14 +297,14 @@ namespace MonoDevelop.Pss {
 														string fileUrl)
 		{
 			string icon = Gtk.Stock.GoDown;
-			var upLoadMon = IdeApp.Workbench.ProgressMonitors.GetOutputProgressMonitor(
+			var uploadMonitor = IdeApp.Workbench.ProgressMonitors.GetOutputProgressMonitor(
 							AddinManager.CurrentLocalizer.GetString("PSS: Upload"),
 							icon,
 							false, true);
-			var statusBar = IdeApp.Workbench.ProgressMonitors.GetPadForMonitor(upLoadMon);
+			var statusBar = IdeApp.Workbench.ProgressMonitors.GetPadForMonitor(uploadMonitor);
 			var statusBarMonitor = IdeApp.Workbench.ProgressMonitors.GetStatusProgressMonitor(
 									AddinManager.CurrentLocalizer.GetString("Uploading to PSS device"), icon, false, true, false, statusBar);
-			var progressMonitor = new AggregatedProgressMonitor(upLoadMon);
+			var progressMonitor = new AggregatedProgressMonitor(uploadMonitor);
 
 			progressMonitor.AddSlaveMonitor(statusBarMonitor, MonitorAction.All);
 			progressMonitor.AddSlaveMonitor(mon, MonitorAction.Cancel);

@@ -66,12 +66,12 @@ namespace MonoDevelop.Pss {
 			}
 			else
 			{
-				string key = GetSdkLocationFromRegistry();
+				string registryLocation = GetSdkLocationFromRegistry();
 				// A whitespace-only registry value also falls through to the default path, while
 				// the environment variable is checked only for null or empty.
-				if(!string.IsNullOrWhiteSpace(key))
+				if(!string.IsNullOrWhiteSpace(registryLocation))
 				{
-					location = key;
+					location = registryLocation;
 				}
 				else
 				{
@@ -82,11 +82,11 @@ namespace MonoDevelop.Pss {
 
 			try
 			{
-				using(var vExecPath = new StreamReader(location.Combine("target", "launcher_param.h"), Encoding.GetEncoding(0)))
+				using(var launcherParamReader = new StreamReader(location.Combine("target", "launcher_param.h"), Encoding.GetEncoding(0)))
 				{
 					// The trimmed file must be a base-10 integer such as "3"; otherwise the exception
 					// is caught and the default stays.
-					androidLauncherVersion = Convert.ToInt32(vExecPath.ReadToEnd().Trim(), 10);
+					androidLauncherVersion = Convert.ToInt32(launcherParamReader.ReadToEnd().Trim(), 10);
 				}
 			}
 			catch

@@ -96,9 +96,9 @@ namespace MonoDevelop.Pss.Android
 		
 		public override IAsyncOperation RunApp (string appName, string package, bool track, IConsole console)
 		{
-			var install = new AdbShellOperation (dev, GetStartAppCommand (appName));
+			var launch = new AdbShellOperation (dev, GetStartAppCommand (appName));
 			if (!track)
-				return install;
+				return launch;
 
 			Action<string> reportOut = null, reportErr = null;
 			if (console != null) {
@@ -106,7 +106,7 @@ namespace MonoDevelop.Pss.Android
 				reportErr = new Action<string> (console.Error.Write);
 			}
 
-			return new AndroidProcess (dev, GetAppProcessName (appName), reportOut, reportErr, install,
+			return new AndroidProcess (dev, GetAppProcessName (appName), reportOut, reportErr, launch,
 			                           (pid, data) => KillAllPssApps ());
 		}
 

@@ -81,29 +81,29 @@ namespace MonoDevelop.Pss.Devices
 		}
 
 		private void InternalRefreshDevices (DeviceRefreshOperation op, bool isVitaTry) {
-			IList<AndroidDevice> tdevs = adm.Devices;
-			Belravel.Pss.PssDevice[] vdevs = vitaDevices;
+			IList<AndroidDevice> androidDevices = adm.Devices;
+			Belravel.Pss.PssDevice[] nativeVitaDevices = vitaDevices;
 
-			int l = 0;
-			foreach (var dev in tdevs) {
+			int onlineAndroidCount = 0;
+			foreach (var dev in androidDevices) {
 				if (dev.IsOnline) {
-					l++;
+					onlineAndroidCount++;
 				}
 			}
 
-			var allDevices = new PssDevice[l + vdevs.Length + 1];
-			int p = 0;
+			var allDevices = new PssDevice[onlineAndroidCount + nativeVitaDevices.Length + 1];
+			int count = 0;
 
-			allDevices [p++] = windowsDummyDevice;
+			allDevices [count++] = windowsDummyDevice;
 
-			for (int i = 0; i < tdevs.Count; i++) {
-				if (tdevs [i].IsOnline) {
-					allDevices [p++] = new PssAndroidDevice (tdevs [i]);
+			for (int i = 0; i < androidDevices.Count; i++) {
+				if (androidDevices [i].IsOnline) {
+					allDevices [count++] = new PssAndroidDevice (androidDevices [i]);
 				}
 			}
 
-			for (int i = 0; i < vdevs.Length; i++) {
-				allDevices [p++] = new PssVitaDevice (vdevs [i]);
+			for (int i = 0; i < nativeVitaDevices.Length; i++) {
+				allDevices [count++] = new PssVitaDevice (nativeVitaDevices [i]);
 			}
 
 			var removalCandidates = new Dictionary<string, PssDevice> ();
@@ -115,13 +115,13 @@ namespace MonoDevelop.Pss.Devices
 			}
 
 			for (int i = 1; i < allDevices.Length; i++) {
-				string ptForwardedDevice = allDevices[i].Id;
-				PssDevice rcForwardedDevice;
-				if (removalCandidates.TryGetValue (ptForwardedDevice, out rcForwardedDevice)) {
-					if (!rcForwardedDevice.IsOnline || allDevices[i].IsOnline) {
-						removalCandidates.Remove (ptForwardedDevice);
+				string id = allDevices[i].Id;
+				PssDevice knownDevice;
+				if (removalCandidates.TryGetValue (id, out knownDevice)) {
+					if (!knownDevice.IsOnline || allDevices[i].IsOnline) {
+						removalCandidates.Remove (id);
 					}
-					allDevices [i] = rcForwardedDevice;
+					allDevices [i] = knownDevice;
 					var vitaDevice = allDevices [i] as PssVitaDevice;
 					if (vitaDevice != null) {
 						vitaDevice.ResetRemoved ();
@@ -136,9 +136,9 @@ namespace MonoDevelop.Pss.Devices
 			}
 
 			var previousDefaultDevice = defaultDevice;
-			if (op == DeviceRefreshOperation.Remove && vdevs.Length == 0) {
+			if (op == DeviceRefreshOperation.Remove && nativeVitaDevices.Length == 0) {
 				lastVitaRemovedDevice = defaultDevice as PssVitaDevice;
-			} else if (op == DeviceRefreshOperation.Add && vdevs.Length > 0 && lastVitaRemovedDevice != null) {
+			} else if (op == DeviceRefreshOperation.Add && nativeVitaDevices.Length > 0 && lastVitaRemovedDevice != null) {
 				defaultDevice = lastVitaRemovedDevice;
 			} else {
 				lastVitaRemovedDevice = null;
@@ -176,7 +176,7 @@ namespace MonoDevelop.Pss.Devices
 				defaultDevice = value.FirstOrDefault (dev => dev.Id == defaultDevice.Id) ?? value [0];
 			}
 
-			SetDefaultDevice (value);
+			ResetReadyForward (value);
 
 			var handler = listChanged;
 			if (handler == null) return;
@@ -198,7 +198,7 @@ namespace MonoDevelop.Pss.Devices
 			}
 		}
 
-		private void SetDefaultDevice (IList<PssDevice> availableDevices) {
+		private void ResetReadyForward (IList<PssDevice> availableDevices) {
 			lock (readyForwardLock) {
 				foreach (PssDevice dev in availableDevices) {
 					if (dev.Id == readyForwardId) {

@@ -15,7 +15,7 @@ namespace MonoDevelop.Pss.Vita {
 	public class PssVitaDevice : Devices.PssDevice
 	{
 		private PssDevice device;
-		private bool IsRemoved = false;
+		private bool isRemoved = false;
 		/// <summary>
 		/// Static, so at most one device keeps a connection at a time; guarded by locker.
 		/// </summary>
@@ -84,7 +84,7 @@ namespace MonoDevelop.Pss.Vita {
 
 		public void ResetRemoved()
 		{
-			this.IsRemoved = false;
+			this.isRemoved = false;
 		}
 
 		/// <summary>
@@ -106,7 +106,7 @@ namespace MonoDevelop.Pss.Vita {
 
 		protected internal override void OnRemoved()
 		{
-			this.IsRemoved = true;
+			this.isRemoved = true;
 			lock(locker)
 			{
 				// Compares device IDs so removing one device leaves another device's live
@@ -193,7 +193,7 @@ namespace MonoDevelop.Pss.Vita {
 		private bool KillApps()
 		{
 			// A removed device reports failure without opening a connection.
-			if(IsRemoved)
+			if(isRemoved)
 				return false;
 			lock(locker)
 			{

@@ -28,7 +28,7 @@ namespace MonoDevelop.Pss.Windows {
 
 		public override IAsyncOperation RunApp(string appName, string package, bool track, IConsole console)
 		{
-			FilePath program = (FilePath)PssSdk.SdkLocation.Combine("bin", "runppu.exe");
+			FilePath program = PssSdk.SdkLocation.Combine("bin", "runppu.exe");
 			var args = new ProcessArgumentBuilder();
 			string mainPackage = System.IO.Path.Combine(package, "belravel_sys", "body.bin");
 			args.AddQuoted(mainPackage);
