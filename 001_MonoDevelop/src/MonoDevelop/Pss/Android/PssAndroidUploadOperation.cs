@@ -58,7 +58,7 @@ namespace MonoDevelop.Pss.Android
                                                     );
         }
 
-        AdbSyncDirectory CreateSyncDirectoryRoot (string device, FilePath appDirectory, string appName)
+        AdbSyncDirectory CreateSyncDirectoryRoot (string installRoot, FilePath appDirectory, string appName)
         {
             var appPath =
                 AdbSyncDirectory.FromLocalDirectory (appDirectory.Combine (new[] {PssSdk.AndroidDeviceFilesPath}), appName,
@@ -66,13 +66,10 @@ namespace MonoDevelop.Pss.Android
                                                      file => file.Name != PssSdk.AndroidBasicConfigFilename);
             appPath.Add (new AdbSyncEntry (PssSdk.AndroidBasicConfigFilename, AdbSyncAction.Ignore));
 
-            var default_appPath = device;
-            var root = new AdbSyncDirectory (default_appPath, AdbSyncAction.ReplaceDirectory, false,
+            return new AdbSyncDirectory (installRoot, AdbSyncAction.ReplaceDirectory, false,
                                              new[] {
                                                  appPath
                                              });
-
-            return root;
         }
 
         

@@ -122,7 +122,7 @@ namespace MonoDevelop.Pss.Vita {
 
 		public override IAsyncOperation RunApp(string appName, string package, bool track, IConsole console)
 		{
-			ThreadAsyncOperation blockOperation =
+			ThreadAsyncOperation launchOperation =
 				new ThreadAsyncOperation("PSS: Launching the app from download mode", true,
 												() => {
 				lock(locker)
@@ -134,7 +134,7 @@ namespace MonoDevelop.Pss.Vita {
 
 			if(!track)
 			{
-				return blockOperation;
+				return launchOperation;
 			}
 			else
 			{
@@ -144,39 +144,31 @@ namespace MonoDevelop.Pss.Vita {
 
 		public override IAsyncOperation RemoveNamedApp(string appName)
 		{
-			ThreadAsyncOperation rootAppOperation =
-				new ThreadAsyncOperation("PSS: Removing the root app", true, () => {
+			return new ThreadAsyncOperation("PSS: Removing the root app", true, () => {
 				lock(locker)
 				{
 					GetConnection().UninstallApp(appName);
 				}
 				return true;
 			});
-			return rootAppOperation;
 		}
 
 		public override IAsyncOperation KillAllPssApps()
 		{
-			ThreadAsyncOperation killAllPssAppOperation =
-				new ThreadAsyncOperation("PSS: Killing all apps", true, () => {
+			return new ThreadAsyncOperation("PSS: Killing all apps", true, () => {
 				return KillApps();
 			});
-			return killAllPssAppOperation;
 		}
 
 		public override IAsyncOperation Upload(IProgressMonitor monitor, string appName, string package)
 		{
-			var operation = new ThreadAsyncOperation("PSS: Uploading the app", true, () => {
+			return new ThreadAsyncOperation("PSS: Uploading the app", true, () => {
 				lock(locker)
 				{
 					GetConnection().InstallApp(package, appName);
 				}
 				return true;
 			});
-			operation.Completed += delegate(IAsyncOperation op) {
-			
-			};
-			return operation;
 		}
 
 		public void StartDebugger(string appName)
