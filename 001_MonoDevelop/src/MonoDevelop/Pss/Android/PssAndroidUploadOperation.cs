@@ -75,14 +75,14 @@ namespace MonoDevelop.Pss.Android
         
         bool PackageIsMatchingLauncher (AndroidInstalledPackage pkg)
         {
-            return pkg.Name == PssSdk.AndroidLauncherName && PssSdk.AndroidLauncherVersion != 0 &&
+            return pkg.Name == PssSdk.AndroidLauncherName && PssSdk.AndroidLauncherVersion != PssSdk.ANDROID_VERSION_DONT_REPLACE &&
                    pkg.Version == PssSdk.AndroidLauncherVersion;
         }
 
         bool PackageIsPremadeLauncher (AndroidInstalledPackage pkg)
         {
             return pkg.Name == PssSdk.AndroidLauncherName &&
-                   (PssSdk.AndroidLauncherVersion == 0 || pkg.Version == PssSdk.AndroidLauncherVersion);
+                   (PssSdk.AndroidLauncherVersion == PssSdk.ANDROID_VERSION_DONT_REPLACE || pkg.Version == PssSdk.AndroidLauncherVersion);
         }
 
         List<AndroidInstalledPackage> installedPackages;
