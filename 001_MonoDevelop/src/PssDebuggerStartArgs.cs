@@ -77,7 +77,7 @@ sealed partial class PssDebuggerStartArgs : SoftDebuggerStartArgs, ISoftDebugger
 		connectState.Args.VirtualMachine = Mono.Debugger.Soft.VirtualMachineManager.Connect (connectState.Connection, null, null);
 	}
 
-	string GetDeviceIdByName (string name)
+	string GetPnpDeviceIdPart (string name)
 	{
 		return StringDecryptor.DecodeString (1767182160) + name;
 	}
@@ -85,13 +85,13 @@ sealed partial class PssDebuggerStartArgs : SoftDebuggerStartArgs, ISoftDebugger
 	string GetDeviceIdByName (CancellationToken t, string name)
 	{
 		ManagementClass wmiGatherer = new ManagementClass("Win32_DiskDrive");
-		string regID = GetDeviceIdByName (name);
+		string pnpIdPart = GetPnpDeviceIdPart (name);
 		
 		using (wmiGatherer)
 		while (true) {
 			using (var instances = wmiGatherer.GetInstances())
 			foreach(ManagementBaseObject obj in instances) using (obj) {
-				if((obj.GetPropertyValue("PNPDeviceID") as string).IndexOf(regID, StringComparison.OrdinalIgnoreCase) == -1)
+				if((obj.GetPropertyValue("PNPDeviceID") as string).IndexOf(pnpIdPart, StringComparison.OrdinalIgnoreCase) == -1)
 					continue;
  
 				var type = obj.GetPropertyValue("InterfaceType") as string;
