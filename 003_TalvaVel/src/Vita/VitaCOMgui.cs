@@ -85,11 +85,11 @@ namespace TalvaVel.Vita
 
 				// Compare files
 				
-				bool samefile = true;
+				bool differs = true;
 				try
 				{
 					if (File.ReadAllBytes(appfile).SequenceEqual(File.ReadAllBytes(thisapp)))
-						samefile = false;
+						differs = false;
 				}
 				catch { }
 
@@ -98,7 +98,7 @@ namespace TalvaVel.Vita
 
 				try
 				{
-					if (samefile)
+					if (differs)
 						File.Copy(thisapp, appfile, true);
 				}
 				catch (IOException) { }
