@@ -34,9 +34,9 @@ namespace TalvaVel.Vita
 
 				if (ver[0] > APP_VERSION.Major || (ver[0] >= APP_VERSION.Major && ver[1] > APP_VERSION.Minor))
 				{
-					DialogResult chkingforupdates = MessageBox.Show("Version " + latest_version + " is available. Do you want to download it now?", "Update — VitaCOMgui", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk);
+					DialogResult answer = MessageBox.Show("Version " + latest_version + " is available. Do you want to download it now?", "Update — VitaCOMgui", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk);
 
-					if (chkingforupdates == System.Windows.Forms.DialogResult.Yes)
+					if (answer == DialogResult.Yes)
 					{
 						Process.Start("http://forum.vitacom.example/talk/viewtopic.php?f=54&t=12203");
 					}
