@@ -52,7 +52,7 @@ namespace TalvaVel.Vita
             {
                 reader.XmlResolver = null;
                 string node = null;
-                bool first = true;
+                bool inInfo = true;
                 try
                 {
                     // Read all nodes
@@ -68,7 +68,7 @@ namespace TalvaVel.Vita
                                 // sets the strings
                                 try
                                 {
-                                    if (first) // if in info section
+                                    if (inInfo) // if in info section
                                     {
                                         if (node == "Version") // check if version is compatible
                                         {
@@ -106,7 +106,7 @@ namespace TalvaVel.Vita
                             case XmlNodeType.EndElement:
                                 // moves on to strings
                                 if (reader.Name == "Info")
-                                    first = false;
+                                    inInfo = false;
                                 break;
                         }
                     }
