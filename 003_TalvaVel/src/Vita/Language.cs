@@ -87,14 +87,12 @@ namespace TalvaVel.Vita
                                             }
                                         }
 
-                                        FieldInfo f = Info.GetType().GetField(node);
-                                        f.SetValue(Info, reader.Value);
+                                        Info.GetType().GetField(node).SetValue(Info, reader.Value);
                                         continue;
                                     }
 
                                     // sets string
-                                    FieldInfo ff = Strings.GetType().GetField(node);
-                                    ff.SetValue(Strings, reader.Value);
+                                    Strings.GetType().GetField(node).SetValue(Strings, reader.Value);
                                 }
                                 catch (Exception ex)
                                 {
