@@ -116,26 +116,26 @@ namespace TalvaVel.Vita
             string[] langs = Directory.GetFiles(Environment.CurrentDirectory, "vclang_*.xml");
             for (int i = 0; i < langs.Length; i++)
             {
-                string s = Path.GetFileNameWithoutExtension(langs[i]).Substring(7);
+                string code = Path.GetFileNameWithoutExtension(langs[i]).Substring(7);
                 try
                 {
                     // parse the langds
-                    Language language = new Language("vclang_" + s + ".xml");
+                    Language language = new Language("vclang_" + code + ".xml");
 
                     // get the language full name
-                    CultureInfo culture = CultureInfo.GetCultureInfo(s);
+                    CultureInfo culture = CultureInfo.GetCultureInfo(code);
                     // if the language full name is in English, don't repeat
                     string en = culture.DisplayName == culture.EnglishName ? null : (" (" + culture.EnglishName + ")");
 
                     languages.Add(language);
-                    languageList.Nodes.Add(s, // 's' is the language abbreviation. it is used by the app as the language file identifier
+                    languageList.Nodes.Add(code, // 'code' is the language abbreviation. it is used by the app as the language file identifier
                         language.Info.LLanguage // long language
                         + " (" + culture.DisplayName + ")" + en); // if it is default Windows language
                 }
                 catch
                 {
                     // add to invalid language list
-                    invalidLangs.Add(s);
+                    invalidLangs.Add(code);
                 }
             }
 
