@@ -17,14 +17,12 @@ namespace TalvaVel.Vita
 
 		public RandomText(string url)
 		{
-			XmlTextReader xmlTextReader = new XmlTextReader(url) { XmlResolver = null };
-			using (xmlTextReader)
+			using (XmlTextReader xmlTextReader = new XmlTextReader(url) { XmlResolver = null })
 			{
 				string localName = null;
 				while (xmlTextReader.Read())
 				{
-					XmlNodeType nodeType = xmlTextReader.NodeType;
-					switch (nodeType)
+					switch (xmlTextReader.NodeType)
 					{
 						case XmlNodeType.Element:
 						{
@@ -33,16 +31,15 @@ namespace TalvaVel.Vita
 						}
 						case XmlNodeType.Text:
 						{
-							string text;
-							if ((text = localName) != null)
+							if (localName != null)
 							{
-								if (text == "FontSize")
+								if (localName == "FontSize")
 								{
 									this.FontSize = Convert.ToDouble(xmlTextReader.Value, System.Globalization.CultureInfo.InvariantCulture);
 								}
 								else
 								{
-									if (text == "Text")
+									if (localName == "Text")
 									{
 										this.Text = xmlTextReader.Value;
 									}
