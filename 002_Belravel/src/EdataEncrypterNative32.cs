@@ -4,5 +4,5 @@ using Belravel.PsmT;
 internal static class EdataEncrypterNative32
 {
     [DllImport("psm_encrypter32.dll", CharSet = CharSet.Ansi, EntryPoint = "belravelPsmEdataEncrypt")]
-    public static extern EdataStatus Encrypt(string first, string second, string third, BelravelPsmEdataType edataType, string fourth, int firstValue, string fifth, int secondValue);
+    public static extern EdataStatus Encrypt(string inFile, string outFile, string installPath, BelravelPsmEdataType edataType, string devPkcs12, int devPkcs12Size, string hostKdbg, int hostKdbgSize);
 }

@@ -22,7 +22,7 @@ internal static class PsmDeviceNative64
     public static extern PsmResult Kill(int handle);
 
     [DllImport("psm_device64.dll", CharSet = CharSet.Ansi, EntryPoint = "belravelPsmDevLaunch")]
-    public static extern PsmResult Launch(int handle, string appName, bool option1, bool option2, bool option3, string arguments);
+    public static extern PsmResult Launch(int handle, string appName, bool debug, bool profile, bool keepnet, string arguments);
 
     [DllImport("psm_device64.dll", CharSet = CharSet.Ansi, EntryPoint = "belravelPsmDevListDevices")]
     public static extern int ListDevices([MarshalAs(UnmanagedType.LPArray, SizeConst = 8), In, Out] DeviceInfo[] devices);
