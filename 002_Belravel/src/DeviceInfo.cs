@@ -8,9 +8,9 @@ internal struct DeviceInfo
 
     public Belravel.Psm.PsmDeviceType DeviceType;
 
-    public int Index;
+    public int Online;
 
-    public DeviceInfo.ReservedBlock Reserved;
+    public DeviceInfo.ReservedBlock Name;
 
     [StructLayout(LayoutKind.Sequential, Size = 128)]
     [UnsafeValueType]

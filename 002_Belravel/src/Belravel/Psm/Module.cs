@@ -49,13 +49,13 @@ namespace Belravel.Psm
             {
                 DeviceInfo item = deviceBuf[i];
 
-                String str;
+                String name;
                 unsafe
                 {
-                    str = System.Runtime.InteropServices.Marshal.PtrToStringAnsi((IntPtr)(&item.Reserved.Data));
+                    name = System.Runtime.InteropServices.Marshal.PtrToStringAnsi((IntPtr)(&item.Name.Data));
                 }
 
-                dev[i] = new PsmDevice(item.DeviceId, item.DeviceType, str, (item.Index != 0));
+                dev[i] = new PsmDevice(item.DeviceId, item.DeviceType, name, (item.Online != 0));
             }
 
             return dev;
