@@ -125,7 +125,7 @@ namespace Belravel.Psm
 
             if (retVal < 0)
             {
-                if (retVal == unchecked((int)0x8001000C) || retVal == unchecked((int)0x8001000D))
+                if (retVal == unchecked((int)0x8001000C) || retVal == (int)PsmResult.VersionHost)
                 {
                     System.Text.StringBuilder buf = new System.Text.StringBuilder();
                     if (IntPtr.Size == 8)
