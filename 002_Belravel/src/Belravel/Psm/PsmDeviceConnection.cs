@@ -62,9 +62,9 @@ namespace Belravel.Psm
                             else
                                 length = PsmDeviceNative32.GetErrorString(buf);
                         
-                        string layoutstring = buf.ToString().Substring(0, length);
+                        string errorText = buf.ToString().Substring(0, length);
 
-                        throw new PsmDeviceException(string.Format("BelravelPsm Install {0} call failed, error code {1}: {2}", this.parent.Guid, retVal, layoutstring));
+                        throw new PsmDeviceException(string.Format("BelravelPsm Install {0} call failed, error code {1}: {2}", this.parent.Guid, retVal, errorText));
                 case PsmResult.Ok:
                     return;
                 default:
