@@ -4,7 +4,7 @@ namespace Belravel.PsmT
 {
     public class BelravelPsmEdataException : Exception
     {
-        public BelravelPsmEdataException(string messsage) : base(messsage) { }
+        public BelravelPsmEdataException(string message) : base(message) { }
     }
 
     public static class Edata
